@@ -1,0 +1,29 @@
+using BelvoNia.Model;
+
+namespace BelvoNia;
+
+/// <summary>
+/// <c>[STABLE-CORE]</c> One dense+payload+sparse slice for <see cref="VectorEngine.BulkUpsert"/>.
+/// </summary>
+public sealed class VectorBulkUpsertItem
+{
+    /// <summary>
+    /// Dense is held by reference, not copied. Payload and sparse are optional.
+    /// </summary>
+    public VectorBulkUpsertItem(
+        ulong pointId,
+        float[] dense,
+        PayloadDocument? payload = null,
+        SparseVector? sparse = null)
+    {
+        PointId = pointId;
+        Dense = dense;
+        Payload = payload;
+        Sparse = sparse;
+    }
+
+    public ulong PointId { get; }
+    public float[] Dense { get; }
+    public PayloadDocument? Payload { get; }
+    public SparseVector? Sparse { get; }
+}

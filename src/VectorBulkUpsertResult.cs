@@ -1,0 +1,23 @@
+namespace BelvoNia;
+
+/// <summary>
+/// <c>[STABLE-CORE]</c> Outcome of <see cref="VectorEngine.BulkUpsert"/> on an engine-backed
+/// ingest queue. Rejections surface backpressure; collection errors abort the command.
+/// </summary>
+public sealed class VectorBulkUpsertResult
+{
+    /// <summary>
+    /// Plain record of counts. The type does not require accepted plus rejected to equal the input
+    /// size.
+    /// </summary>
+    public VectorBulkUpsertResult(int accepted, int rejectedBackpressure, int batchesApplied)
+    {
+        Accepted = accepted;
+        RejectedBackpressure = rejectedBackpressure;
+        BatchesApplied = batchesApplied;
+    }
+
+    public int Accepted { get; }
+    public int RejectedBackpressure { get; }
+    public int BatchesApplied { get; }
+}
