@@ -1,5 +1,5 @@
 using System.Collections.Immutable;
-using Mishima.Ann;
+using Lorrovex.Ann;
 using BelvoNia.Format;
 using BelvoNia.Model;
 using BelvoNia.Storage;

@@ -1,5 +1,5 @@
 using System.Collections.Immutable;
-using Mishima.Ann;
+using Lorrovex.Ann;
 using BelvoNia.Format;
 using BelvoNia.Storage;
 using Robotico.Result;
@@ -111,7 +111,7 @@ public sealed partial class BelvoNiaLiveDatabase
             return Result.Error<HnswBuildWork>(walError!);
         }
 
-        var staged = _state.ApplyConfigureHnswInMemory(entry.CollectionId, knobs, markReady: false, snapshotStride: false);
+        var staged = _state.ApplyConfigureHnswInMemory(entry.CollectionId, knobs, ready: false, rebuild: false);
         if (staged.IsError(out IError? stageError))
         {
             return Result.Error<HnswBuildWork>(stageError!);

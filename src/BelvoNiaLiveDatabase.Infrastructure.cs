@@ -2,7 +2,7 @@ using System.Globalization;
 using BelvoNia.Format;
 using BelvoNia.Model;
 using BelvoNia.Storage;
-using MishimaWire.IO;
+using LorrovexWire.IO;
 
 namespace BelvoNia;
 

@@ -1,5 +1,5 @@
 using System.Collections.Immutable;
-using Mishima.Ann;
+using Lorrovex.Ann;
 using BelvoNia.Format;
 using BelvoNia.Model;
 using BelvoNia.Storage;
@@ -326,7 +326,7 @@ public sealed partial class BelvoNiaLiveDatabase
             ObserveSearch(sw, collectionName);
             if (prePublish.IsSuccess(out var prePublishHits, out _))
             {
-                _ragEval.Record(collectionName, query, prePublishHits!, relevant: null);
+                _ragEval.Record(collectionName, query, prePublishHits!, correlationId: null);
             }
 
             return prePublish;
@@ -351,7 +351,7 @@ public sealed partial class BelvoNiaLiveDatabase
         ObserveSearch(sw, collectionName);
         if (admitted.IsSuccess(out var admittedHits, out _))
         {
-            _ragEval.Record(collectionName, query, admittedHits!, relevant: null);
+            _ragEval.Record(collectionName, query, admittedHits!, correlationId: null);
         }
 
         return admitted;
@@ -508,15 +508,15 @@ public sealed partial class BelvoNiaLiveDatabase
             return TrySearch(collectionName, query, k, filter);
         }, cancellationToken);
 
-    public Result<(double P50, double P90, double P99)> TryGetSearchLatencyQuantiles() =>
+    public Result<(double p50Ms, double p95Ms, double p99Ms)> TryGetSearchLatencyQuantiles() =>
         Read(() => Result.Success(_searchLatency.GlobalQuantiles()));
 
-    public Result<(double P50, double P90, double P99)> TryGetSearchLatencyQuantiles(string collectionName) =>
+    public Result<(double p50Ms, double p95Ms, double p99Ms)> TryGetSearchLatencyQuantiles(string collectionName) =>
         Read(() => string.IsNullOrWhiteSpace(collectionName)
             ? Result.Error<(double, double, double)>(VectorErrors.Argument("collectionName is empty. Hint: pass a registered collection or use the global overload."))
             : Result.Success(_searchLatency.CollectionQuantiles(collectionName)));
 
-    public Result<(double P50, double P90, double P99)> TryGetTenantSearchLatencyQuantiles(string tenantName) =>
+    public Result<(double p50Ms, double p95Ms, double p99Ms)> TryGetTenantSearchLatencyQuantiles(string tenantName) =>
         Read(() => string.IsNullOrWhiteSpace(tenantName)
             ? Result.Error<(double, double, double)>(VectorErrors.Argument("tenantName is empty. Hint: pass a registered tenant name."))
             : Result.Success(_searchLatency.TenantQuantiles(tenantName)));

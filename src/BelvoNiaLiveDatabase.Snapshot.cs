@@ -14,13 +14,13 @@ public sealed partial class BelvoNiaLiveDatabase
         var wal = _files.FileExists(_walPath);
         var status = _draining ? "draining" : _disposed ? "closed" : "ok";
         return Result.Success(new VectorHealthSnapshot(
-            Ready: !_disposed,
-            Draining: _draining,
-            CollectionCount: _state.CollectionCount,
-            PointCount: _state.PointCount,
-            WalReachable: wal,
-            LastBackupUnixMilliseconds: _lastBackupUnixMilliseconds,
-            Status: status));
+            open: !_disposed,
+            draining: _draining,
+            collectionCount: _state.CollectionCount,
+            pointCount: _state.PointCount,
+            walPresent: wal,
+            lastBackupUnixMilliseconds: _lastBackupUnixMilliseconds,
+            status: status));
     });
 
     /// <summary>

@@ -1,4 +1,4 @@
-using Mishima.Ann;
+using Lorrovex.Ann;
 using BelvoNia.Format;
 using BelvoNia.Model;
 using BelvoNia.Storage;
@@ -51,7 +51,7 @@ public sealed partial class BelvoNiaLiveDatabase
         CollectionStorageTier tier,
         AnnWarmupPolicy? warmup = null) => Write(() =>
     {
-        var effectiveWarmup = warmup ?? AnnWarmupPolicy.None;
+        var effectiveWarmup = warmup ?? AnnWarmupPolicy.DemandDriven;
         var planned = _state.TryPlanSetTier(collectionName, tier, effectiveWarmup);
         if (planned.IsError(out IError? planError))
         {
@@ -117,10 +117,10 @@ public sealed partial class BelvoNiaLiveDatabase
     }
 
     public Result TryWarmCollection(string collectionName) =>
-        TrySetCollectionTier(collectionName, CollectionStorageTier.AnnResidentWarm, AnnWarmupPolicy.WarmOnStart);
+        TrySetCollectionTier(collectionName, CollectionStorageTier.Warm, AnnWarmupPolicy.Eager);
 
     public Result TryEvictCollection(string collectionName) =>
-        TrySetCollectionTier(collectionName, CollectionStorageTier.AnnEvicted, AnnWarmupPolicy.None);
+        TrySetCollectionTier(collectionName, CollectionStorageTier.Cold, AnnWarmupPolicy.DemandDriven);
 
     public Result<CollectionStorageTier> TryGetCollectionTier(string collectionName) => Read(() =>
     {

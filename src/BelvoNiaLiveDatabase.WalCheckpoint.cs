@@ -1,4 +1,4 @@
-using Mishima.Ann;
+using Lorrovex.Ann;
 using BelvoNia.Model;
 using BelvoNia.Storage;
 using Robotico.Result;

@@ -1,5 +1,5 @@
 using System.Globalization;
-using Mishima.Ann;
+using Lorrovex.Ann;
 using BelvoNia.Format;
 using BelvoNia.Model;
 using BelvoNia.Storage;
@@ -223,7 +223,7 @@ public sealed partial class BelvoNiaLiveDatabase : IBelvoNiaLiveSession
         // An empty input returns early, so no Parallel.ForEach is started.
         if (items.Count == 0)
         {
-            return Result.Success(new VectorBulkUpsertResult(AcceptedCount: 0, RejectedCount: 0, BatchesCompleted: 0));
+            return Result.Success(new VectorBulkUpsertResult(0, 0, 0));
         }
 
         // A degree of 1 falls back to the sequential path. That path has no backpressure
@@ -778,8 +778,8 @@ public sealed partial class BelvoNiaLiveDatabase : IBelvoNiaLiveSession
             return;
         }
 
-        // Milestone checkpoints are turned off, so this offline build never writes to storage.
-        var host = new VectorCollectionIvfHost(plan.Metric, plan.IvfParameters!, plan.PqParameters, checkpointProgressMilestones: false);
+        // The host starts not ready; it is installed and marked ready only after the build below.
+        var host = new VectorCollectionIvfHost(plan.Metric, plan.IvfParameters!, plan.PqParameters, ready: false);
         _jobs.SetBuildProgress(plan.CollectionId, 0, plan.Postings.Count);
         var built = host.RebuildWithProgress(plan.Postings, (done, total) => _jobs.SetBuildProgress(plan.CollectionId, done, total));
         // Unlike the HNSW path, a cancellation after the build finishes is not checked here, so

@@ -165,7 +165,7 @@ public static class BelvoNiaLiveDatabaseFactory
         }
 
         options.Metrics?.Inc("belvonia_opens_total", 1, ("mode", "open"));
-        options.Log?.Write(new VectorLogEvent("info", $"Opened live store at '{options.DatabaseFilePath}'.", Mode: "open"));
+        options.Log?.Write(new VectorLogEvent("info", $"Opened live store at '{options.DatabaseFilePath}'.", operation: "open"));
         return Result.Success<BelvoNiaLiveDatabase>(live);
     }
 
@@ -332,7 +332,7 @@ public static class BelvoNiaLiveDatabaseFactory
             options.SnapshotShipInterval,
             options.SnapshotShipRoot,
             options.BudgetAlerts);
-        options.Log?.Write(new VectorLogEvent("info", $"Created live store at '{options.DatabaseFilePath}'.", Mode: "create"));
+        options.Log?.Write(new VectorLogEvent("info", $"Created live store at '{options.DatabaseFilePath}'.", operation: "create"));
         options.Metrics?.Inc("belvonia_opens_total", 1, ("mode", "create"));
         return Result.Success<BelvoNiaLiveDatabase>(db);
     }

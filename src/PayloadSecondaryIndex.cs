@@ -233,7 +233,7 @@ internal sealed class PayloadSecondaryIndex
             case PayloadFieldKind.Int64:
                 key = value.AsInt64();
                 return true;
-            case PayloadFieldKind.DateTimeUnixMs:
+            case PayloadFieldKind.DateTimeUnixMilliseconds:
                 key = value.AsDateTimeUnixMs();
                 return true;
             case PayloadFieldKind.Double:

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using BelvoNia.Model;
 using Robotico.Result;
+using Result = Robotico.Result;
 using Robotico.Result.Errors;
 
 namespace BelvoNia;

@@ -1,6 +1,7 @@
 using Lorrovex.Ann;
 using BelvoNia.Format;
 using Robotico.Result;
+using Result = Robotico.Result;
 using Robotico.Result.Errors;
 
 namespace BelvoNia;

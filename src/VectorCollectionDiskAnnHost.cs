@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using Lorrovex.Ann;
 using BelvoNia.Format;
 using Robotico.Result;
+using Result = Robotico.Result;
 using Robotico.Result.Errors;
 
 namespace BelvoNia;

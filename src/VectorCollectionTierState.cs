@@ -13,7 +13,7 @@ internal sealed class VectorCollectionTierState
     /// collection's write lock.
     /// </summary>
     public VectorCollectionTierState(CollectionStorageTier tier = CollectionStorageTier.Hot,
-        CollectionMemoryBudget? budget = null, AnnWarmupPolicy warmup = AnnWarmupPolicy.Lazy)
+        CollectionMemoryBudget? budget = null, AnnWarmupPolicy warmup = AnnWarmupPolicy.DemandDriven)
     {
         Tier = tier;
         // With no budget given, the collection gets an unlimited budget.

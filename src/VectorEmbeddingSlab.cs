@@ -335,7 +335,7 @@ internal sealed class VectorEmbeddingSlab : IDisposable
     {
         // The file is reopened read-only, which is why in-place writes may fail later and fall
         // back to grow or heap paths.
-        if (!Storage.VectorMappedEmbeddingSlab.TryOpen(path, writable: false, truncate: true, out var mapped)
+        if (!Storage.VectorMappedEmbeddingSlab.TryOpen(path, eager: false, writable: false, out var mapped)
             || mapped is null)
         {
             return false;
@@ -431,7 +431,7 @@ internal sealed class VectorEmbeddingSlab : IDisposable
             return false;
         }
 
-        if (!Storage.VectorMappedEmbeddingSlab.TryOpen(path, writable: false, truncate: true, out var reopened)
+        if (!Storage.VectorMappedEmbeddingSlab.TryOpen(path, eager: false, writable: false, out var reopened)
             || reopened is null)
         {
             return false;

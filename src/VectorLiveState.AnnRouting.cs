@@ -1,4 +1,3 @@
-using BelvoNia.Abstractions;
 using BelvoNia.Format;
 using BelvoNia.Model;
 using Robotico.Result;

@@ -475,7 +475,7 @@ internal sealed class VectorLiveState
     /// <summary>Snapshots live rows for exact search scoring.</summary>
     public IReadOnlyList<AnnExactCandidate> CollectCandidates(
         uint collectionId,
-        HashSet<ulong>? allowIds,
+        HashSet<ulong>? allowIds = null,
         long? nowUnixMilliseconds = null)
     {
         EnsureSlabLoaded(collectionId);
@@ -2000,6 +2000,18 @@ internal sealed class VectorLiveState
         if (!Enum.IsDefined(typeof(CollectionStorageTier), tier) || !Enum.IsDefined(typeof(AnnWarmupPolicy), warmup))
             return Result.Error(VectorErrors.Argument("Unknown tier or warmup policy."));
 
+        return Result.Success();
+    }
+
+    /// <summary>Current tier of a collection; Hot when no tier was ever set.</summary>
+    public Result TryGetCollectionTier(string collectionName, out CollectionStorageTier tier)
+    {
+        tier = CollectionStorageTier.Hot;
+        if (!_catalog.TryGetId(collectionName, out uint collectionId) || _catalog.IsDropped(collectionId))
+            return Result.Error(VectorErrors.Collection($"Unknown collection '{collectionName}'."));
+
+        if (_tiers.TryGetValue(collectionId, out VectorCollectionTierState? state))
+            tier = state.Tier;
         return Result.Success();
     }
 
