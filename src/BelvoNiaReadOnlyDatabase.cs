@@ -99,7 +99,7 @@ public sealed class BelvoNiaReadOnlyDatabase : IAsyncDisposable, IDisposable
         ThrowIfDisposed();
 
         var list = new List<VectorCollectionView>(_snapshot.Collections.Length);
-        foreach (var entry in _snapshot.Collections)
+        foreach (var entry in _snapshot.Collections.Where(e => !e.Dropped))
         {
             var metricValidation = AnnMetricCatalog.TryValidate((AnnMetric)entry.Metric);
             if (metricValidation.IsError(out var metricError))

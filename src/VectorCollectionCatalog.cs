@@ -53,6 +53,12 @@ internal sealed class VectorCollectionCatalog
     public void Seed(VectorCatalogEntry entry)
     {
         _entries.Add(entry);
+        if (entry.Dropped)
+        {
+            _dropped.Add(entry.CollectionId);
+            return;
+        }
+
         // Seed adds without checks and overwrites any existing name mapping. Use TryRegister where
         // consistency matters.
         _nameToId[entry.Name] = entry.CollectionId;
@@ -107,5 +113,6 @@ internal sealed class VectorCollectionCatalog
         _dropped.Add(collectionId);
     }
 
-    public ImmutableArray<VectorCatalogEntry> Snapshot() => [.. _entries];
+    public ImmutableArray<VectorCatalogEntry> Snapshot() =>
+        [.. _entries.Select(e => _dropped.Contains(e.CollectionId) ? e with { Dropped = true } : e)];
 }

@@ -85,7 +85,7 @@ internal static class VectorPrimaryImage
                 w.I32(count);
             w.Zeros(VectorFormatConstants.HeaderByteLength - CountsEnd);
 
-            Rows(w, collections, static (w, c) => w.U32(c.CollectionId).Str(c.Name).U32(c.Dimensions).U8(c.Metric).U8(c.Modality));
+            Rows(w, collections, static (w, c) => w.U32(c.CollectionId).Str(c.Name).U32(c.Dimensions).U8(c.Metric).U8(c.Modality).Bool(c.Dropped));
             Rows(w, points, static (w, p) => w.U64(p.PointId).U32(p.CollectionId).Floats(p.Dense));
             Rows(w, payloadSchema, static (w, s) => w.U32(s.CollectionId).Str(s.FieldName).U8((byte)s.Kind));
             Rows(w, payloads, static (w, p) => w.U64(p.PointId).Cells(p.Cells.IsDefault ? [] : p.Cells.AsSpan()).OptU32(p.CollectionId));
@@ -139,8 +139,8 @@ internal static class VectorPrimaryImage
 
         var r = new WireReader(bytes[headerLength..]);
         var section = 0;
-        var collections = Rows(ref r, counts, ref section, 4 + 4 + 4 + 2,
-            static (ref WireReader r) => new VectorCatalogEntry(r.U32(), r.Str(), r.U32(), r.U8(), r.U8()));
+        var collections = Rows(ref r, counts, ref section, 4 + 4 + 4 + 3,
+            static (ref WireReader r) => new VectorCatalogEntry(r.U32(), r.Str(), r.U32(), r.U8(), r.U8()) { Dropped = r.Bool() });
         var points = Rows(ref r, counts, ref section, 8 + 4 + 4,
             static (ref WireReader r) => new VectorPointRecord(r.U64(), r.U32(), r.Floats()));
         var payloadSchema = Rows(ref r, counts, ref section, 4 + 4 + 1,

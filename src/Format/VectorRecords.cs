@@ -2,8 +2,14 @@ using System.Collections.Immutable;
 
 namespace BelvoNia.Format;
 
-/// <summary>A registered collection; Metric and Modality are the enums' byte values.</summary>
-public sealed record VectorCatalogEntry(uint CollectionId, string Name, uint Dimensions, byte Metric, byte Modality);
+/// <summary>
+/// A registered collection; Metric and Modality are the enums' byte values. A dropped collection
+/// keeps its row, marked Dropped, so ids stay stable across checkpoints.
+/// </summary>
+public sealed record VectorCatalogEntry(uint CollectionId, string Name, uint Dimensions, byte Metric, byte Modality)
+{
+    public bool Dropped { get; init; }
+}
 
 /// <summary>A point's dense row.</summary>
 public sealed record VectorPointRecord(ulong PointId, uint CollectionId, float[] Dense);

@@ -102,37 +102,39 @@ public sealed unsafe class AnnHnswIndex
     /// <summary>
     /// Rebuilds the graph; empty vectors (deleted points) are skipped. A posting whose vector lies
     /// inside the attached embeddings (it was taken from the same slab) keeps reading it there at
-    /// that offset; any other posting is copied.
+    /// that offset; any other posting is copied. Each posting is read once, before the old graph goes.
     /// </summary>
     public Result TryBuildWithProgress(IReadOnlyList<AnnExactCandidate> postings, Action<long, long>? progress)
     {
         ArgumentNullException.ThrowIfNull(postings);
+        var rows = new List<(ulong Id, int Offset, float[]? Own)>(postings.Count);
         var dims = 0;
         foreach (var posting in postings)
         {
-            var length = posting.DenseSpan.Length;
-            if (length != 0 && dims != 0 && length != dims)
+            var dense = posting.DenseSpan;
+            if (dense.IsEmpty)
             {
-                return Result.Error(AnnErrors.Dimension($"Point {posting.Id} dims {length} != {dims}."));
+                continue;
             }
 
-            dims = length != 0 ? length : dims;
+            if (dims != 0 && dense.Length != dims)
+            {
+                return Result.Error(AnnErrors.Dimension($"Point {posting.Id} dims {dense.Length} != {dims}."));
+            }
+
+            dims = dense.Length;
+            var offset = OffsetInStorage(dense);
+            rows.Add((posting.Id, offset, offset < 0 ? dense.ToArray() : null));
         }
 
         (_nodes, _byId, _free, _random) = ([], [], new Stack<int>(), new Random(Seed));
         (_entry, _maxLevel, _dims) = (-1, -1, dims != 0 ? dims : _stride);
         long total = postings.Count;
-        var step = Math.Max(1, total / 100);
+        var step = Math.Max(1, rows.Count / 100);
         progress?.Invoke(0, total);
-        for (var i = 0; i < postings.Count; i++)
+        for (var i = 0; i < rows.Count; i++)
         {
-            var dense = postings[i].DenseSpan;
-            if (!dense.IsEmpty)
-            {
-                var offset = OffsetInStorage(dense);
-                Add(postings[i].Id, offset, offset < 0 ? dense.ToArray() : null);
-            }
-
+            Add(rows[i].Id, rows[i].Offset, rows[i].Own);
             if ((i + 1) % step == 0 && i + 1 < total)
             {
                 progress?.Invoke(i + 1, total);
@@ -181,16 +183,9 @@ public sealed unsafe class AnnHnswIndex
     }
 
     /// <summary>Unlinks a point and reconnects the nodes that linked to it.</summary>
-    public Result TryRemove(ulong id)
-    {
-        if (!_byId.ContainsKey(id))
-        {
-            return Result.Error(AnnErrors.Argument($"Point {id} is not in the index."));
-        }
-
-        RemoveCore(id);
-        return Result.Success();
-    }
+    public Result TryRemove(ulong id) => _byId.ContainsKey(id)
+        ? RemoveCore(id)
+        : Result.Error(AnnErrors.Argument($"Point {id} is not in the index."));
 
     /// <summary>
     /// Greedy descent through the upper layers, then a beam of max(efSearch, k) at layer 0. With
@@ -329,7 +324,7 @@ public sealed unsafe class AnnHnswIndex
         for (var i = 0; i < count; i++)
         {
             var (id, level, offset) = (reader.ReadUInt64(), reader.ReadInt32(), reader.ReadInt32());
-            if (level < 0 || level > MaxLevelCap || !byId.TryAdd(id, i) || (offset < 0 && dims * 4L > Left()))
+            if (level < 0 || level > maxLevel || level > MaxLevelCap || !byId.TryAdd(id, i) || (offset < 0 && dims * 4L > Left()))
             {
                 return Malformed($"node {id} has level {level}, is repeated or is truncated");
             }
@@ -351,6 +346,11 @@ public sealed unsafe class AnnHnswIndex
                 for (var j = 0; j < linkCount; j++)
                 {
                     links.Add(reader.ReadInt32());
+                }
+
+                if (links.Distinct().Count() != links.Count)
+                {
+                    return Malformed($"node {id} repeats a link");
                 }
             }
 
@@ -517,7 +517,7 @@ public sealed unsafe class AnnHnswIndex
         }
     }
 
-    private void RemoveCore(ulong id)
+    private Result RemoveCore(ulong id)
     {
         _byId.Remove(id, out var index);
         var node = _nodes[index]!;
@@ -554,19 +554,12 @@ public sealed unsafe class AnnHnswIndex
             var top = _nodes.Select((other, i) => (Index: i, Level: other?.Level ?? -1)).MaxBy(other => other.Level);
             (_entry, _maxLevel) = top.Level < 0 ? (-1, -1) : top;
         }
+
+        return Result.Success();
     }
 
-    private List<(int Node, float Score)> Scored(int index, IEnumerable<int> others)
-    {
-        var vector = VectorOf(index);
-        var scored = new List<(int Node, float Score)>();
-        foreach (var other in others)
-        {
-            scored.Add((other, Sim(vector, other)));
-        }
-
-        return scored;
-    }
+    private List<(int Node, float Score)> Scored(int index, IEnumerable<int> others) =>
+        others.Select(other => (other, Sim(VectorOf(index), other))).ToList();
 
     /// <summary>Replaces a node's links on one layer, keeping the reverse lists in step.</summary>
     private void SetLinks(int index, int layer, List<int> links)
