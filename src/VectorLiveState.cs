@@ -1611,6 +1611,14 @@ internal sealed class VectorLiveState
                 return Result.Error(rebErr!);
         }
 
+        // IVF hosts were seeded before the slabs loaded, so ready ones are built again from them.
+        foreach ((uint cid, VectorCollectionIvfHost ivf) in _ivfHosts.Where(kv => kv.Value.Ready))
+        {
+            Result ivfRebuilt = ivf.Rebuild(CollectCandidates(cid, null));
+            if (ivfRebuilt.IsError(out IError? ivfErr))
+                return Result.Error(ivfErr!);
+        }
+
         return RestoreOrRebuildDiskAnn(files, primaryPath);
     }
 
