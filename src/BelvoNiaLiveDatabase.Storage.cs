@@ -35,6 +35,11 @@ public sealed partial class BelvoNiaLiveDatabase
                 return Result.Error(lookupError!);
             }
 
+            if (_state.IsExpired(record!.CollectionId, pointId, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()))
+            {
+                return Result.Error(VectorErrors.NotFound($"Point {pointId} has expired. Hint: upsert it again or set a later expiry."));
+            }
+
             point = new VectorPointView(record!.PointId, record.CollectionId, (float[])record.Dense.Clone(), _state.GetPayload(record.CollectionId, pointId), _state.GetSparse(record.CollectionId, pointId));
             return Result.Success();
         }
@@ -62,6 +67,11 @@ public sealed partial class BelvoNiaLiveDatabase
             if (!lookup.IsSuccess(out VectorPointRecord? record, out IError? lookupError))
             {
                 return Result.Error(lookupError!);
+            }
+
+            if (_state.IsExpired(record!.CollectionId, pointId, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()))
+            {
+                return Result.Error(VectorErrors.NotFound($"Point {pointId} has expired. Hint: upsert it again or set a later expiry."));
             }
 
             point = new VectorPointView(record!.PointId, record.CollectionId, (float[])record.Dense.Clone(), _state.GetPayload(record.CollectionId, pointId), _state.GetSparse(record.CollectionId, pointId));
