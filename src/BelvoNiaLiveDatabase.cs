@@ -126,7 +126,7 @@ public sealed partial class BelvoNiaLiveDatabase : IBelvoNiaLiveSession
         // points and TTL.
         var image = VectorPrimaryImage.TryEncode(
             _state.SnapshotCollections(),
-            _state.SnapshotPointsForPrimary().Where(p => ids!.Contains(p.CollectionId)).ToList(),
+            _state.SnapshotPoints().Where(p => ids!.Contains(p.CollectionId)).ToList(),
             _state.SnapshotPayloadSchema().Where(s => ids!.Contains(s.CollectionId)).ToList(),
             _state.SnapshotPayloads().Where(p => p.CollectionId is { } c && ids!.Contains(c)).ToList(),
             _state.SnapshotIndexedFields().Where(f => ids!.Contains(f.Item1)).ToList(),

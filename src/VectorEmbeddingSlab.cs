@@ -411,7 +411,7 @@ internal sealed class VectorEmbeddingSlab : IDisposable
 
         var path = _mapped.Path;
         var tmp = path + ".grow.tmp";
-        if (!_mapped.TryWriteGrownFile(tmp, pointId, dense))
+        if (!_mapped.TryWriteGrownFile(tmp, pointId, dense, _slots))
         {
             return false;
         }

@@ -182,19 +182,18 @@ internal sealed unsafe class VectorMappedEmbeddingSlab : IDisposable
     }
 
     /// <summary>
-    /// Writes this slab's rows plus one new slot (NextSlot) holding the point. The table is the
-    /// owner's live slots when given (removes and in-place hole reuse never reach the file's
-    /// table), else the file's own.
+    /// Writes this slab's rows plus one new slot (NextSlot) holding the point, under the owner's
+    /// live slot table (removes and in-place hole reuse never reach the file's own table).
     /// </summary>
     public bool TryWriteGrownFile(string tempPath, ulong pointId, ReadOnlySpan<float> dense,
-        IReadOnlyDictionary<ulong, int>? slots = null)
+        IReadOnlyDictionary<ulong, int> slots)
     {
-        if (_base is null || dense.Length != Dimensions || (slots is not null && slots.Values.Any(slot => slot < 0 || slot >= NextSlot)))
+        if (_base is null || dense.Length != Dimensions || slots.Values.Any(slot => slot < 0 || slot >= NextSlot))
         {
             return false;
         }
 
-        var table = new Dictionary<ulong, int>(slots ?? _slots) { [pointId] = NextSlot };
+        var table = new Dictionary<ulong, int>(slots) { [pointId] = NextSlot };
         var row = dense.ToArray();
         return TryWriteFile(tempPath, NextSlot + 1, table, stream =>
         {

@@ -94,6 +94,36 @@ public sealed class StoreLifecycleTests
     }
 
     [Fact]
+    public void WritesAfterReopeningACheckpointKeepEveryVector()
+    {
+        using var folder = new TempFolder();
+        var path = folder.File("store.mvec");
+        using (var db = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryCreateLive(new BelvoNiaCreateLiveOptions(path))))
+        {
+            Expect.Ok(db.TryRegisterCollection("docs", 8, AnnMetric.L2));
+            for (var i = 0; i < 10; i++)
+            {
+                Expect.Ok(db.TryUpsert((ulong)i, "docs", Vectors[i]));
+            }
+
+            Expect.Ok(db.TryCheckpoint());
+        }
+
+        using var reopened = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryOpenLive(new BelvoNiaOpenLiveOptions(path)));
+        Expect.Ok(reopened.TryDelete(4));
+        Expect.Ok(reopened.TryUpsert(20, "docs", Vectors[20]));
+        Expect.Ok(reopened.TryUpsert(21, "docs", Vectors[21]));
+
+        foreach (var id in new ulong[] { 0, 5, 9, 20, 21 })
+        {
+            Expect.Ok(reopened.TryGet(id, out var point));
+            Assert.Equal(Vectors[id], point.Dense);
+        }
+
+        Expect.Code("MVT_NOT_FOUND", reopened.TryGet(4, out _));
+    }
+
+    [Fact]
     public void ReadOnlyOpenShowsTheCheckpointedStateOnly()
     {
         using var folder = new TempFolder();
