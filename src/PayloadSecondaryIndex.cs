@@ -226,7 +226,7 @@ internal sealed class PayloadSecondaryIndex
         return result;
     }
 
-    private static bool TryRangeKey(PayloadValue value, out long key)
+    internal static bool TryRangeKey(PayloadValue value, out long key)
     {
         switch (value.Kind)
         {
@@ -237,8 +237,10 @@ internal sealed class PayloadSecondaryIndex
                 key = value.AsDateTimeUnixMs();
                 return true;
             case PayloadFieldKind.Double:
-                // Doubles are keyed by their raw bit pattern. Booleans map to 0 or 1.
+                // Doubles are keyed by their bit pattern, negatives flipped so keys sort like the
+                // values. Booleans map to 0 or 1.
                 key = BitConverter.DoubleToInt64Bits(value.AsDouble());
+                key ^= (key >> 63) & long.MaxValue;
                 return true;
             case PayloadFieldKind.Boolean:
                 key = value.Boolean ? 1 : 0;

@@ -1742,7 +1742,11 @@ internal sealed class VectorLiveState
         Func<Result<byte[]>> export)
     {
         if (!ready)
+        {
+            // An older graph would not match the slabs written with this checkpoint.
+            files.DeleteFileIfExists(path);
             return;
+        }
 
         Result<byte[]> ex = export();
         if (ex.IsSuccess(out byte[]? bytes, out _))

@@ -166,34 +166,11 @@ internal static class PayloadFilterEvaluator
 
     private static bool InRange(PayloadValue value, PayloadRangeFilter range)
     {
-        if (!TryRangeKey(value, out long key))
+        if (!PayloadSecondaryIndex.TryRangeKey(value, out long key))
             return false;
 
-        long min = range.MinInclusive is { } mn && TryRangeKey(mn, out long lo) ? lo : long.MinValue;
-        long max = range.MaxInclusive is { } mx && TryRangeKey(mx, out long hi) ? hi : long.MaxValue;
+        long min = range.MinInclusive is { } mn && PayloadSecondaryIndex.TryRangeKey(mn, out long lo) ? lo : long.MinValue;
+        long max = range.MaxInclusive is { } mx && PayloadSecondaryIndex.TryRangeKey(mx, out long hi) ? hi : long.MaxValue;
         return key >= min && key <= max;
-    }
-
-    /// <summary>The same key as PayloadSecondaryIndex's range index; change both together.</summary>
-    private static bool TryRangeKey(PayloadValue value, out long key)
-    {
-        switch (value.Kind)
-        {
-            case PayloadFieldKind.Int64:
-                key = value.AsInt64();
-                return true;
-            case PayloadFieldKind.DateTimeUnixMilliseconds:
-                key = value.AsDateTimeUnixMs();
-                return true;
-            case PayloadFieldKind.Double:
-                key = BitConverter.DoubleToInt64Bits(value.AsDouble());
-                return true;
-            case PayloadFieldKind.Boolean:
-                key = value.Boolean ? 1 : 0;
-                return true;
-            default:
-                key = 0;
-                return false;
-        }
     }
 }

@@ -164,6 +164,30 @@ public sealed class AnnIndexTests
     }
 
     [Fact]
+    public void ReopenAfterARelaxedCheckpointFindsLaterPoints()
+    {
+        using var folder = new TempFolder();
+        var path = folder.File("store.mvec");
+        using (var db = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryCreateLive(new BelvoNiaCreateLiveOptions(path))))
+        {
+            Expect.Ok(db.TryRegisterCollection("docs", Dimensions, AnnMetric.L2));
+            for (var i = 0; i < 200; i++)
+            {
+                Expect.Ok(db.TryUpsert((ulong)i, "docs", Clustered[i]));
+            }
+
+            Expect.Ok(db.TryConfigureHnsw("docs"));
+            Expect.Ok(db.TryCheckpoint());
+            var later = Clustered.Skip(200).Take(200).Select((v, i) => new VectorBulkUpsertItem((ulong)(200 + i), v)).ToList();
+            Expect.Ok(db.TryUpsertBatch("docs", later));
+            Expect.Ok(db.TryCheckpoint());
+        }
+
+        using var reopened = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryOpenLive(new BelvoNiaOpenLiveOptions(path)));
+        Assert.Equal(333ul, Expect.Ok(reopened.TrySearch("docs", Clustered[333], 1))[0].PointId);
+    }
+
+    [Fact]
     public void HarmlessMistakesAreReportedWithTheirErrors()
     {
         using var db = Loaded(AnnMetric.L2, Clustered.Take(50).ToArray());

@@ -84,6 +84,24 @@ public sealed class CollectionsAndPointsTests
     }
 
     [Fact]
+    public void RangesOverNegativeDoublesMatchIndexedAndNot()
+    {
+        using var db = Data.InMemory();
+        Expect.Ok(db.TryRegisterCollection("docs", 2, AnnMetric.L2));
+        Expect.Ok(db.TryDefinePayloadField("docs", "temp", PayloadFieldKind.Double));
+        double[] temps = [-10.5, -2.25, -0.5, 0, 1.5, 30];
+        for (var i = 0; i < temps.Length; i++)
+        {
+            Expect.Ok(db.TryUpsert((ulong)i, "docs", [i, 0f], Data.Payload(("temp", PayloadValue.Double(temps[i])))));
+        }
+
+        var range = new PayloadRangeFilter("temp", PayloadValue.Double(-3), PayloadValue.Double(1));
+        Assert.Equal([1ul, 2ul, 3ul], Expect.Ids(db.TrySearchExact("docs", [0f, 0f], 6, range)).Order());
+        Expect.Ok(db.TryCreatePayloadIndex("docs", "temp"));
+        Assert.Equal([1ul, 2ul, 3ul], Expect.Ids(db.TrySearchExact("docs", [0f, 0f], 6, range)).Order());
+    }
+
+    [Fact]
     public void PointsAreUpsertedReplacedFetchedAndDeleted()
     {
         using var db = Data.InMemory();
