@@ -51,7 +51,7 @@ public sealed class BackupRestoreTests
         Assert.Equal(Hits(db, "a"), Hits(restored, "a"));
         Assert.Equal(Hits(db, "b"), Hits(restored, "b"));
         Expect.Ok(restored.TryGet(5, "a", out var five));
-        Assert.Equal(Vectors[5], five.Dense);
+        Assert.Equal(Vectors[5], five!.Dense);
         Assert.True(five.Payload.TryGet("n", out var n));
         Assert.Equal(5, n.AsInt64());
         Assert.Equal(40, Expect.Ok(restored.TryGetTenantUsage("t")).PointCount);
@@ -74,7 +74,7 @@ public sealed class BackupRestoreTests
         Assert.Equal(40, t.PointCount);
         Assert.Equal(Hits(db, "b"), Hits(t, "b"));
         Expect.Ok(t.TryGet(107, out var seven));
-        Assert.Equal(1f, seven.Dense.Sum(x => x * x), 3);
+        Assert.Equal(1f, seven!.Dense.Sum(x => x * x), 3);
     }
 
     [Fact]

@@ -117,16 +117,16 @@ public sealed class CollectionsAndPointsTests
         Expect.Ok(db.TryUpsert(3, "b", [5f, 5f]));
 
         Expect.Ok(db.TryGet(1, out var one));
-        Assert.Equal([2f, 2f], one.Dense);
+        Assert.Equal([2f, 2f], one!.Dense);
         Assert.True(one.Payload.TryGet("tag", out var tag));
         Assert.Equal("y", tag.AsUtf8String());
         Expect.Ok(db.TryGet(3, "b", out var inB));
-        Assert.Equal([5f, 5f], inB.Dense);
+        Assert.Equal([5f, 5f], inB!.Dense);
         Expect.Code("MVT_COLLECTION", db.TryGet(3, out _));
 
         Expect.Ok(db.TryDelete(3, "b"));
         Expect.Ok(db.TryGet(3, out var inA));
-        Assert.Equal(0u, inA.CollectionId);
+        Assert.Equal(0u, inA!.CollectionId);
         Expect.Ok(db.TryDelete(2));
         Expect.Code("MVT_NOT_FOUND", db.TryGet(2, out _));
         Expect.Code("MVT_NOT_FOUND", db.TryDelete(2));
@@ -145,7 +145,7 @@ public sealed class CollectionsAndPointsTests
         Expect.Ok(db.TryUpsertText(2, "docs", "A lazy dog sleeps"));
         Assert.Equal([1ul], Expect.Ids(db.TrySearchSparse("docs", "FOX", 5)));
         Expect.Ok(db.TryGet(2, out var text));
-        Assert.Equal(16, text.Dense.Length);
+        Assert.Equal(16, text!.Dense.Length);
 
         var vectorizer = new AxisVectorizer();
         var expiry = DateTimeOffset.UtcNow.AddMinutes(-1).ToUnixTimeMilliseconds();
@@ -233,7 +233,7 @@ public sealed class CollectionsAndPointsTests
         batch.Dispose();
 
         Expect.Ok(db.TryGet(1, out var one));
-        Assert.Equal([9f, 9f], one.Dense);
+        Assert.Equal([9f, 9f], one!.Dense);
         Assert.Equal([1ul, 3ul], Expect.Ids(db.TrySearchExact("docs", [0f, 0f], 5)).Order());
 
         using (var dropped = Expect.Ok(db.TryBeginBufferedWrites()))

@@ -133,7 +133,7 @@ public sealed class OperationsTests
         Assert.Equal(before, queries.Select(q => string.Join(",", Expect.Ids(db.TrySearchExact("a", q, 5)))));
         Expect.Ok(db.TryUpsert(3, "a", Vectors[3]));
         Expect.Ok(db.TryGet(3, "a", out var back));
-        Assert.Equal(Vectors[3], back.Dense);
+        Assert.Equal(Vectors[3], back!.Dense);
     }
 
     [Fact]

@@ -117,7 +117,7 @@ public sealed class StoreLifecycleTests
         foreach (var id in new ulong[] { 0, 5, 9, 20, 21 })
         {
             Expect.Ok(reopened.TryGet(id, out var point));
-            Assert.Equal(Vectors[id], point.Dense);
+            Assert.Equal(Vectors[id], point!.Dense);
         }
 
         Expect.Code("MVT_NOT_FOUND", reopened.TryGet(4, out _));
@@ -239,6 +239,6 @@ public sealed class StoreLifecycleTests
         Assert.Equal(30, Expect.Ok(db.TrySearchSparse("docs", "river", 60)).Length);
         Assert.Equal(60, Expect.Ok(db.TryGetTenantUsage("acme")).PointCount);
         Expect.Ok(db.TryGet(5, out var point));
-        Assert.Equal(Vectors[5], point.Dense);
+        Assert.Equal(Vectors[5], point!.Dense);
     }
 }

@@ -65,7 +65,7 @@ public sealed class TenantsAndExpiryTests
     }
 
     [Fact]
-    public void QueryRateAndConcurrencyAreCapped()
+    public async Task QueryRateAndConcurrencyAreCapped()
     {
         using var rate = TenantStore(Budgets(qps: 3));
         for (var i = 0; i < 3; i++)
@@ -83,7 +83,8 @@ public sealed class TenantsAndExpiryTests
         Assert.True(scorer.Entered.Wait(TimeSpan.FromSeconds(30)));
         Expect.Code("MVT_OVERLOAD", busy.TrySearchExact("docs", [0f, 0f, 0f, 0f], 1));
         scorer.Release.Set();
-        Assert.Equal([1ul], Expect.Ids(first.Result));
+        var firstHits = await first;
+        Assert.Equal([1ul], Expect.Ids(firstHits));
         Expect.Ok(busy.TrySearchExact("docs", [0f, 0f, 0f, 0f], 1));
     }
 
