@@ -250,7 +250,7 @@ internal static class VectorBackupBundle
             {
                 files.WriteAllBytesAtomic(target, files.ReadAllBytes(source));
             }
-            else if (files.FileExists(target))
+            else
             {
                 files.DeleteFileIfExists(target);
             }

@@ -10,7 +10,7 @@ public static class AnnErrors
 
     public static IError Dimension(string message) => new AnnError("ANN_DIMENSION", message);
 
-    public static IError Format(string message) => new AnnError("ANN_FORMAT", message);
+    internal static IError Format(string message) => new AnnError("ANN_FORMAT", message);
 
     private sealed record AnnError(string Code, string Message) : IError;
 }

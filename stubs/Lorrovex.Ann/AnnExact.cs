@@ -97,7 +97,7 @@ public static class AnnExactKnn
 }
 
 /// <summary>Keeps the k best hits seen; ties go to the smaller id.</summary>
-public sealed class AnnTopK(int k)
+internal sealed class AnnTopK(int k)
 {
     // The root is the worst hit kept, so it is the one a better hit replaces.
     private readonly PriorityQueue<AnnExactHit, AnnExactHit> _heap = new(Worse.Instance);

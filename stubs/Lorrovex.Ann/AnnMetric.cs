@@ -44,7 +44,7 @@ public static class AnnDistance
     }
 
     /// <summary>Scores two vectors of equal length under a defined metric.</summary>
-    public static float Score(AnnMetric metric, ReadOnlySpan<float> a, ReadOnlySpan<float> b)
+    internal static float Score(AnnMetric metric, ReadOnlySpan<float> a, ReadOnlySpan<float> b)
     {
         switch (metric)
         {
@@ -72,7 +72,7 @@ public static class AnnDistance
         }
     }
 
-    public static float Dot(ReadOnlySpan<float> a, ReadOnlySpan<float> b)
+    internal static float Dot(ReadOnlySpan<float> a, ReadOnlySpan<float> b)
     {
         var sum = Vector<float>.Zero;
         var va = MemoryMarshal.Cast<float, Vector<float>>(a);
@@ -91,7 +91,7 @@ public static class AnnDistance
         return total;
     }
 
-    public static float SquaredDistance(ReadOnlySpan<float> a, ReadOnlySpan<float> b)
+    internal static float SquaredDistance(ReadOnlySpan<float> a, ReadOnlySpan<float> b)
     {
         var sum = Vector<float>.Zero;
         var va = MemoryMarshal.Cast<float, Vector<float>>(a);

@@ -19,14 +19,12 @@ public sealed class AnnProductQuantizer
     private byte[] _codes = [];
     private bool[] _encoded = [];
 
+    /// <summary>Codes do not depend on the metric; the index applies it when it ranks by them.</summary>
     public AnnProductQuantizer(AnnMetric metric, AnnPqParameters parameters)
     {
         ArgumentNullException.ThrowIfNull(parameters);
-        Metric = metric;
         _parameters = parameters;
     }
-
-    public AnnMetric Metric { get; }
 
     /// <summary>False until a build saw at least one vector; an untrained quantizer ranks nothing.</summary>
     internal bool IsTrained => _codebooks.Length > 0;
