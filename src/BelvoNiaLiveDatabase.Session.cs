@@ -127,10 +127,9 @@ public sealed partial class BelvoNiaLiveDatabase
             return Result.Error(planError!);
         }
 
-        // This uses the global, id-only overloads, unlike the bulk path, which scopes these
-        // lookups by collection id.
-        var resolvedSparse = sparse ?? _state.GetSparse(pointId);
-        var extraDense = _state.ContainsPoint(pointId) ? 0L : _state.EstimateUpsertDenseBytes(record!.CollectionId);
+        // Scoped by collection id, like the bulk path.
+        var resolvedSparse = sparse ?? _state.GetSparse(record!.CollectionId, pointId);
+        var extraDense = _state.ContainsPoint(record!.CollectionId, pointId) ? 0L : _state.EstimateUpsertDenseBytes(record!.CollectionId);
         var extraSparse = _state.EstimateSparseBytes(resolvedSparse);
         var admitted = TryAdmitUnlocked(record!.CollectionId, extraDense, extraSparse);
         if (admitted.IsError(out IError? admitError))

@@ -88,6 +88,16 @@ public sealed class SparseHybridTests
     }
 
     [Fact]
+    public void UpsertWithoutSparseKeepsTheTermsInTheFirstCollection()
+    {
+        using var db = Corpus();
+        Expect.Ok(db.TryUpsert(3, "docs", [2f, 9f], Data.Payload(("lang", PayloadValue.Utf8String("fr")))));
+        Expect.Ok(db.TryGet(3, out var point));
+        Assert.False(point.Sparse.IsEmpty);
+        Assert.Equal(3ul, Expect.Ids(db.TrySearchSparse("docs", "zebra", 5))[0]);
+    }
+
+    [Fact]
     public void HarmlessMistakesAreReportedWithTheirErrors()
     {
         using var db = Corpus();

@@ -65,6 +65,18 @@ public sealed class TenantsAndExpiryTests
     }
 
     [Fact]
+    public void AnIdLivingInAnotherCollectionStillCountsAgainstTheStorageBudget()
+    {
+        using var db = TenantStore(Budgets(storage: 40));
+        Expect.Ok(db.TryUpsert(1, "free", [1f, 2f, 3f, 4f]));
+        Expect.Ok(db.TryUpsert(801, "docs", [1f, 2f, 3f, 4f]));
+        Expect.Ok(db.TryUpsert(802, "docs", [1f, 2f, 3f, 4f]));
+
+        Expect.Code("MVT_OVERLOAD", db.TryUpsert(1, "docs", [1f, 2f, 3f, 4f]));
+        Assert.Equal(32L, Expect.Ok(db.TryGetTenantUsage("acme")).EstimatedStorageBytes);
+    }
+
+    [Fact]
     public async Task QueryRateAndConcurrencyAreCapped()
     {
         using var rate = TenantStore(Budgets(qps: 3));
