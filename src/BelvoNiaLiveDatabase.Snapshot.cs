@@ -46,7 +46,7 @@ public sealed partial class BelvoNiaLiveDatabase
     {
         var catalog = _state.SnapshotCollections();
         var builder = ImmutableArray.CreateBuilder<(uint CollectionId, string Name, int PointCount)>(catalog.Length);
-        foreach (var entry in catalog)
+        foreach (var entry in catalog.Where(e => !e.Dropped))
         {
             builder.Add((entry.CollectionId, entry.Name, _state.CollectionPointCount(entry.CollectionId)));
         }

@@ -47,7 +47,7 @@ public sealed class BelvoNiaPinnedSnapshot : IBelvoNiaExactSnapshot, IDisposable
     {
         ThrowIfDisposed();
         var list = new List<VectorCollectionView>(_collections.Length);
-        foreach (var collection in _collections)
+        foreach (var collection in _collections.Where(e => !e.Dropped))
         {
             list.Add(new VectorCollectionView(
                 collection.CollectionId,
@@ -111,7 +111,7 @@ public sealed class BelvoNiaPinnedSnapshot : IBelvoNiaExactSnapshot, IDisposable
     private Result<ImmutableArray<VectorExactHit>> SearchFrozen(string collectionName, float[] query, int k)
     {
         VectorCatalogEntry? collection = null;
-        foreach (var entry in _collections)
+        foreach (var entry in _collections.Where(e => !e.Dropped))
         {
             // Names are compared ordinally and case-sensitively; the first match is used.
             if (entry.Name == collectionName)

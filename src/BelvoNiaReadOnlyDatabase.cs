@@ -260,7 +260,7 @@ public sealed class BelvoNiaReadOnlyDatabase : IAsyncDisposable, IDisposable
 
     private Result<VectorCatalogEntry> TryResolveCollection(string collectionName)
     {
-        foreach (var entry in _snapshot.Collections)
+        foreach (var entry in _snapshot.Collections.Where(e => !e.Dropped))
         {
             // Ordinal, case-sensitive match; if names repeat, the first catalog entry wins.
             if (string.Equals(entry.Name, collectionName, StringComparison.Ordinal))

@@ -6,9 +6,9 @@ namespace BelvoNia;
 public sealed class VectorShardLayout
 {
     /// <summary>Creates a layout from collection triples.</summary>
-    public VectorShardLayout(ImmutableArray<(uint CollectionId, string Name, int ShardNumber)> collections) =>
+    public VectorShardLayout(ImmutableArray<(uint CollectionId, string Name, int PointCount)> collections) =>
         Collections = collections;
 
     /// <summary>Shard collections in creation order.</summary>
-    public ImmutableArray<(uint CollectionId, string Name, int ShardNumber)> Collections { get; }
+    public ImmutableArray<(uint CollectionId, string Name, int PointCount)> Collections { get; }
 }

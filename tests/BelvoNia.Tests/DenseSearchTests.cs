@@ -163,6 +163,22 @@ public sealed class DenseSearchTests
     }
 
     [Fact]
+    public void PinnedSnapshotSkipsDroppedCollections()
+    {
+        using var db = Store(AnnMetric.L2, [0f, 0f], [1f, 0f], [2f, 0f]);
+        Expect.Ok(db.TryDropCollection("docs"));
+        Expect.Ok(db.TryRegisterCollection("docs", 2, AnnMetric.L2));
+        Expect.Ok(db.TryUpsert(7, "docs", [0f, 0f]));
+        Expect.Ok(db.TryRegisterCollection("gone", 2, AnnMetric.L2));
+        Expect.Ok(db.TryDropCollection("gone"));
+        using var pinned = Expect.Ok(db.TryPinReadSnapshot());
+
+        Assert.Equal("docs", Assert.Single(Expect.Ok(pinned.TryListCollections())).Name);
+        Assert.Equal([7ul], Expect.Ids(pinned.TrySearchExact("docs", [0f, 0f], 5)));
+        Expect.Code("MVT_COLLECTION", pinned.TrySearchExact("gone", [0f, 0f], 1));
+    }
+
+    [Fact]
     public void ExpiredPointsNeverComeBackFromAnySearch()
     {
         using var db = Store(AnnMetric.L2, [0f, 0f], [1f, 0f], [2f, 0f]);

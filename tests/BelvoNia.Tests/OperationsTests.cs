@@ -120,13 +120,15 @@ public sealed class OperationsTests
         using var db = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryCreateLive(new BelvoNiaCreateLiveOptions(path)));
         Load(db, "a");
         Load(db, "b");
+        Expect.Ok(db.TryRegisterCollection("gone", 8, AnnMetric.L2));
+        Expect.Ok(db.TryDropCollection("gone"));
         Expect.Ok(db.TryCheckpoint());
         for (ulong i = 0; i < 300; i += 3)
         {
             Expect.Ok(db.TryDelete(i, "a"));
         }
 
-        Assert.Equal([(0u, "a", 200), (1u, "b", 300)], Expect.Ok(db.TryDescribeShards()).Collections.Select(c => (c.CollectionId, c.Name, c.ShardNumber)));
+        Assert.Equal([(0u, "a", 200), (1u, "b", 300)], Expect.Ok(db.TryDescribeShards()).Collections.Select(c => (c.CollectionId, c.Name, c.PointCount)));
         var queries = Vectors.Take(30).ToArray();
         var before = queries.Select(q => string.Join(",", Expect.Ids(db.TrySearchExact("a", q, 5)))).ToArray();
         Expect.Ok(db.TryRebalance());

@@ -161,6 +161,28 @@ public sealed class StoreLifecycleTests
     }
 
     [Fact]
+    public void ReadOnlyOpenSkipsDroppedCollections()
+    {
+        using var folder = new TempFolder();
+        var path = folder.File("store.mvec");
+        using (var db = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryCreateLive(new BelvoNiaCreateLiveOptions(path))))
+        {
+            Expect.Ok(db.TryRegisterCollection("docs", 2, AnnMetric.L2));
+            Expect.Ok(db.TryUpsert(1, "docs", [0f, 0f]));
+            Expect.Ok(db.TryDropCollection("docs"));
+            Expect.Ok(db.TryRegisterCollection("docs", 2, AnnMetric.L2));
+            Expect.Ok(db.TryUpsert(2, "docs", [0f, 0f]));
+            Expect.Ok(db.TryRegisterCollection("gone", 2, AnnMetric.L2));
+            Expect.Ok(db.TryDropCollection("gone"));
+            Expect.Ok(db.TryCheckpoint());
+        }
+
+        using var ro = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryOpenReadOnly(new BelvoNiaOpenLiveOptions(path)));
+        Assert.Equal([2ul], Expect.Ok(ro.TrySearchExactBatch("docs", [[0f, 0f]], 5)).Single().Select(h => h.PointId));
+        Expect.Code("MVT_COLLECTION", ro.TrySearchExact("gone", [0f, 0f], 1));
+    }
+
+    [Fact]
     public async Task CallsAfterDisposeThrow()
     {
         var db = Data.InMemory();
