@@ -1606,7 +1606,7 @@ internal sealed class VectorLiveState
             if (rows.Count == 0)
                 continue;
 
-            Result rebuilt = host.Rebuild(rows);
+            Result rebuilt = host.RebuildWithProgress(rows, CreateAnnBuildProgressReporter(files));
             if (rebuilt.IsError(out IError? rebErr))
                 return Result.Error(rebErr!);
         }

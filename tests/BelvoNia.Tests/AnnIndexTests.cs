@@ -211,23 +211,36 @@ public sealed class ProcessEnvironment;
 public sealed class AnnBuildProgressTests
 {
     [Fact]
-    public void BuildPrintsProgressLinesEndingAtTheTotal()
+    public void BuildAndRebuildOnOpenPrintProgressLinesEndingAtTheTotal()
     {
+        using var folder = new TempFolder();
+        var path = folder.File("store.mvec");
         var output = new StringWriter();
         var console = Console.Out;
         Environment.SetEnvironmentVariable("VECTOR_ANN_BUILD_PROGRESS", "1");
         Console.SetOut(output);
+        string built, reopened;
         try
         {
-            using var db = Data.InMemory();
-            Expect.Ok(db.TryRegisterCollection("docs", 4, AnnMetric.L2));
-            var vectors = Data.Vectors(321, 4);
-            for (var i = 0; i < vectors.Length; i++)
+            using (var db = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryCreateLive(new BelvoNiaCreateLiveOptions(path))))
             {
-                Expect.Ok(db.TryUpsert((ulong)i, "docs", vectors[i]));
+                Expect.Ok(db.TryRegisterCollection("docs", 4, AnnMetric.L2));
+                var vectors = Data.Vectors(321, 4);
+                for (var i = 0; i < vectors.Length; i++)
+                {
+                    Expect.Ok(db.TryUpsert((ulong)i, "docs", vectors[i]));
+                }
+
+                Expect.Ok(db.TryConfigureHnsw("docs"));
+                built = output.ToString();
+                Expect.Ok(db.TryRelaxAnnIndex("docs"));
+                Expect.Ok(db.TryCheckpoint());
             }
 
-            Expect.Ok(db.TryConfigureHnsw("docs"));
+            output.GetStringBuilder().Clear();
+            using var again = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryOpenLive(new BelvoNiaOpenLiveOptions(path)));
+            reopened = output.ToString();
+            Assert.Equal(5, Expect.Ok(again.TrySearch("docs", [0f, 0f, 0f, 0f], 5)).Length);
         }
         finally
         {
@@ -235,8 +248,11 @@ public sealed class AnnBuildProgressTests
             Environment.SetEnvironmentVariable("VECTOR_ANN_BUILD_PROGRESS", null);
         }
 
-        var lines = output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Where(l => l.StartsWith("VECTOR_ANN_BUILD_PROGRESS:")).ToList();
-        Assert.NotEmpty(lines);
-        Assert.StartsWith("VECTOR_ANN_BUILD_PROGRESS: 321/321 ", lines[^1]);
+        foreach (var printed in new[] { built, reopened })
+        {
+            var lines = printed.Split('\n', StringSplitOptions.RemoveEmptyEntries).Where(l => l.StartsWith("VECTOR_ANN_BUILD_PROGRESS:")).ToList();
+            Assert.NotEmpty(lines);
+            Assert.StartsWith("VECTOR_ANN_BUILD_PROGRESS: 321/321 ", lines[^1]);
+        }
     }
 }

@@ -93,7 +93,7 @@ public sealed class SparseHybridTests
         using var db = Corpus();
         Expect.Ok(db.TryUpsert(3, "docs", [2f, 9f], Data.Payload(("lang", PayloadValue.Utf8String("fr")))));
         Expect.Ok(db.TryGet(3, out var point));
-        Assert.False(point.Sparse.IsEmpty);
+        Assert.False(point!.Sparse.IsEmpty);
         Assert.Equal(3ul, Expect.Ids(db.TrySearchSparse("docs", "zebra", 5))[0]);
     }
 
