@@ -33,8 +33,13 @@ public sealed partial class BelvoNiaLiveDatabase
     internal Result ReplayWalUnlocked()
     {
         // Replays the WAL on top of the seeded state. The cost mode is then copied from the
-        // replayed state.
-        var replayed = VectorWal.Replay(_files, _walPath, _state.ApplyWal);
+        // replayed state. A frame refused with MVT_OVERLOAD (a residency budget exceeded) has
+        // already left its state change in place, the tier rewritten to Cold, as it did live, so
+        // replay goes on.
+        var replayed = VectorWal.Replay(_files, _walPath, (op, payload) =>
+            _state.ApplyWal(op, payload) is var applied && applied.IsError(out var error) && error!.Code == "MVT_OVERLOAD"
+                ? Result.Success()
+                : applied);
         _costMode = _state.CostMode;
         return replayed;
     }

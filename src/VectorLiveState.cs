@@ -1814,6 +1814,8 @@ internal sealed class VectorLiveState
         if (point.Dense.Length == 0)
             return;
 
+        // A Cold collection's released slab is brought back first, so the write keeps its vectors.
+        EnsureSlabLoaded(point.CollectionId);
         VectorEmbeddingSlab slab = SlabOf(point.CollectionId);
         // Both the heap array and the mapped pointer are captured before the upsert. Growth can
         // reallocate either one, and comparing them afterwards is the only signal that the index's

@@ -69,6 +69,53 @@ public sealed class OperationsTests
     }
 
     [Fact]
+    public void WritesIntoAColdCollectionKeepItsEarlierVectors()
+    {
+        using var folder = new TempFolder();
+        var path = folder.File("store.mvec");
+        using (var db = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryCreateLive(new BelvoNiaCreateLiveOptions(path))))
+        {
+            Expect.Ok(db.TryRegisterCollection("a", 2, AnnMetric.L2));
+            Expect.Ok(db.TryUpsert(1, "a", [0f, 0f]));
+            Expect.Ok(db.TryUpsert(2, "a", [10f, 10f]));
+            Expect.Ok(db.TrySetCollectionTier("a", CollectionStorageTier.Cold));
+            Expect.Ok(db.TryUpsert(3, "a", [5f, 5f]));
+            Assert.Equal([1ul, 3ul, 2ul], Expect.Ids(db.TrySearchExact("a", [0f, 0f], 3)));
+            Expect.Ok(db.TryCheckpoint());
+        }
+
+        using var reopened = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryOpenLive(new BelvoNiaOpenLiveOptions(path)));
+        Assert.Equal([1ul, 3ul, 2ul], Expect.Ids(reopened.TrySearchExact("a", [0f, 0f], 3)));
+        Expect.Ok(reopened.TryGet(1, out var one));
+        Assert.Equal([0f, 0f], one!.Dense);
+    }
+
+    [Fact]
+    public void RefusedBudgetAndWarmCallsLeaveAStoreThatReopens()
+    {
+        using var folder = new TempFolder();
+        var path = folder.File("store.mvec");
+        using (var db = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryCreateLive(new BelvoNiaCreateLiveOptions(path))))
+        {
+            Expect.Ok(db.TryRegisterCollection("docs", 8, AnnMetric.L2));
+            for (var i = 0; i < 20; i++)
+            {
+                Expect.Ok(db.TryUpsert((ulong)i, "docs", Vectors[i]));
+            }
+
+            Expect.Ok(db.TryConfigureDiskAnn("docs"));
+            Expect.Code("MVT_OVERLOAD", db.TrySetCollectionMemoryBudget("docs", new CollectionMemoryBudget(100)));
+            Expect.Code("MVT_OVERLOAD", db.TryWarmCollection("docs"));
+        }
+
+        using var reopened = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryOpenLive(new BelvoNiaOpenLiveOptions(path)));
+        Assert.Equal(CollectionStorageTier.Cold, Expect.Ok(reopened.TryGetCollectionTier("docs")));
+        Assert.Equal(20, reopened.PointCount);
+        Assert.Equal(7ul, Expect.Ok(reopened.TrySearchExact("docs", Vectors[7], 1))[0].PointId);
+        Expect.Code("MVT_OVERLOAD", reopened.TryWarmCollection("docs"));
+    }
+
+    [Fact]
     public void CostOptimizedModeSearchesExactlyDespiteAReadyIndex()
     {
         using var db = Data.InMemory();
