@@ -55,13 +55,8 @@ internal static class VectorWalCodec
         new WireWriter().U64(pointId).OptU32(collectionId).ToArray();
 
     /// <summary>Deletes several points of one collection; decoded by <see cref="TryDecodeDeletePoints"/>.</summary>
-    public static byte[] EncodeDeletePoints(IReadOnlyList<ulong> pointIds, uint collectionId)
-    {
-        var w = new WireWriter(4 + (pointIds.Count * 13)).I32(pointIds.Count);
-        for (var i = 0; i < pointIds.Count; i++)
-            w.U64(pointIds[i]).OptU32(collectionId);
-        return w.ToArray();
-    }
+    public static byte[] EncodeDeletePoints(IReadOnlyList<ulong> pointIds, uint collectionId) =>
+        EncodeDeletePoints(pointIds.Select(id => (collectionId, id)).ToList());
 
     /// <summary>Deletes points across collections; decoded by <see cref="TryDecodeDeletePoints"/>.</summary>
     public static byte[] EncodeDeletePoints(IReadOnlyList<(uint CollectionId, ulong PointId)> keys)

@@ -228,21 +228,20 @@ internal static class VectorBackupBundle
     /// </summary>
     private static void CopySidecars(IFileAccessPort files, VectorPrimaryImage.Snapshot image, string fromPrimary, string toPrimary)
     {
-        var sidecars = new List<Func<string, string>>();
         foreach (var collection in image.Collections)
         {
             var id = collection.CollectionId;
-            sidecars.Add(p => VectorPaths.EmbeddingSlab(p, id));
-            sidecars.Add(p => VectorPaths.HnswGraph(p, id));
-            sidecars.Add(p => VectorPaths.DiskAnnGraph(p, id));
+            Copy(p => VectorPaths.EmbeddingSlab(p, id));
+            Copy(p => VectorPaths.HnswGraph(p, id));
+            Copy(p => VectorPaths.DiskAnnGraph(p, id));
         }
 
         foreach (var (collectionId, field) in image.IndexedFields)
         {
-            sidecars.Add(p => VectorPaths.PayloadIndex(p, collectionId, field));
+            Copy(p => VectorPaths.PayloadIndex(p, collectionId, field));
         }
 
-        foreach (var sidecar in sidecars)
+        void Copy(Func<string, string> sidecar)
         {
             var source = sidecar(fromPrimary);
             var target = sidecar(toPrimary);

@@ -7,21 +7,17 @@ using Robotico.Result;
 
 namespace Lorrovex.Ann;
 
-/// <summary>Shape of an HNSW graph; an empty graph has no entry point and max level 0.</summary>
+/// <summary>Shape of an HNSW graph; an empty graph has no entry point.</summary>
 public sealed class AnnHnswGraphStats
 {
-    internal AnnHnswGraphStats(int nodeCount, int maxLevel, long edgeCount, ulong? entryPointId)
+    internal AnnHnswGraphStats(int nodeCount, long edgeCount, ulong? entryPointId)
     {
         NodeCount = nodeCount;
-        MaxLevel = maxLevel;
         EdgeCount = edgeCount;
         EntryPointId = entryPointId;
     }
 
     public int NodeCount { get; }
-
-    /// <summary>Top layer of the graph; layer 0 holds every node.</summary>
-    public int MaxLevel { get; }
 
     /// <summary>Directed links summed over all layers.</summary>
     public long EdgeCount { get; }
@@ -92,12 +88,8 @@ public sealed unsafe class AnnHnswIndex
     }
 
     /// <summary>Swaps in the grown heap slab (also after a mapping went to heap); offsets stay.</summary>
-    public void ReplaceExternalEmbeddings(float[] embeddings)
-    {
-        ArgumentNullException.ThrowIfNull(embeddings);
-        (_external, _mapped, _mappedFloats) = (embeddings, 0, 0);
-        SetStride(_stride > 0 ? _stride : _dims);
-    }
+    public void ReplaceExternalEmbeddings(float[] embeddings) =>
+        AttachExternalEmbeddings(embeddings, _stride > 0 ? _stride : _dims);
 
     /// <summary>
     /// Rebuilds the graph; empty vectors (deleted points) are skipped. A posting whose vector lies
@@ -234,7 +226,7 @@ public sealed unsafe class AnnHnswIndex
     {
         var edges = _nodes.Sum(node => node?.Out.Sum(links => (long)links.Count) ?? 0);
         return Result.Success(new AnnHnswGraphStats(
-            _byId.Count, Math.Max(_maxLevel, 0), edges, _entry < 0 ? null : _nodes[_entry]!.Id));
+            _byId.Count, edges, _entry < 0 ? null : _nodes[_entry]!.Id));
     }
 
     /// <summary>Writes the graph in the format given on the class; freed slots are left out.</summary>
@@ -262,7 +254,7 @@ public sealed unsafe class AnnHnswIndex
             {
                 writer.Write(node.Id);
                 writer.Write(node.Level);
-                writer.Write(node.Own is null ? node.Offset : -1);
+                writer.Write(node.Offset);
                 foreach (var value in node.Own ?? [])
                 {
                     writer.Write(value);

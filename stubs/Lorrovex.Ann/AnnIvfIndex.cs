@@ -164,7 +164,7 @@ public sealed class AnnIvfIndex
             return false;
         }
 
-        centroid = _centroids.AsSpan(_lists[postingIndex] * _dimensions, _dimensions).ToArray();
+        centroid = Centroid(_lists[postingIndex]).ToArray();
         return true;
     }
 

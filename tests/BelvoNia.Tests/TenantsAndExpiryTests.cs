@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using BelvoNia.Model;
 using Lorrovex.Ann;
+using LorrovexWire.IO;
 using Robotico.Result;
 
 namespace BelvoNia.Tests;
@@ -12,10 +13,10 @@ public sealed class TenantsAndExpiryTests
     private static TenantBudgets Budgets(long ram = 0, double qps = 0, long storage = 0, long ttl = 0, int concurrent = 0) =>
         Expect.Ok(TenantBudgets.TryCreate(ram, qps, storage, ttl, concurrent));
 
-    private static BelvoNiaLiveDatabase TenantStore(TenantBudgets? budgets, IVectorBudgetAlertPort? alerts = null, ISparseScorerPort? scorer = null, TempFolder? folder = null)
+    private static BelvoNiaLiveDatabase TenantStore(TenantBudgets? budgets, IVectorBudgetAlertPort? alerts = null, ISparseScorerPort? scorer = null)
     {
-        var options = new BelvoNiaCreateLiveOptions((folder ?? new TempFolder()).File("store.mvec")) { BudgetAlerts = alerts, SparseScorer = scorer };
-        var db = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryCreateLive(options));
+        var options = new BelvoNiaCreateLiveOptions("/memory/tenants.mvec") { BudgetAlerts = alerts, SparseScorer = scorer };
+        var db = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryCreateLive(options, new InMemoryFileAccessPort()));
         Expect.Ok(db.TryRegisterCollection("docs", 4, AnnMetric.L2));
         Expect.Ok(db.TryRegisterCollection("free", 4, AnnMetric.L2));
         Assert.Equal(0u, Expect.Ok(db.TryRegisterTenant("acme", budgets)));
