@@ -26,12 +26,12 @@ internal sealed class VectorWal
         _walPath = walPath;
     }
 
-    /// <summary>Empties the WAL, creating it when missing.</summary>
-    public static Result Truncate(IFileAccessPort files, string walPath)
+    /// <summary>Empties the WAL, or cuts it back to the whole frames kept, creating it when missing.</summary>
+    public static Result Truncate(IFileAccessPort files, string walPath, ReadOnlyMemory<byte> kept = default)
     {
         try
         {
-            files.WriteAllBytesAtomic(walPath, ReadOnlyMemory<byte>.Empty);
+            files.WriteAllBytesAtomic(walPath, kept);
             return Result.Success();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -99,8 +99,9 @@ internal sealed class VectorWal
     }
 
     /// <summary>
-    /// Applies frames in order. A torn last frame ends the replay quietly; a bad checksum or an
-    /// unknown op is a WalFrame error; the first apply error is returned as is.
+    /// Applies frames in order. A torn last frame ends the replay quietly and is cut from the log, so
+    /// later appends follow whole frames; a bad checksum or an unknown op is a WalFrame error; the
+    /// first apply error is returned as is.
     /// </summary>
     public static Result Replay(IFileAccessPort files, string walPath, Func<VectorWalOp, byte[], Result> apply)
     {
@@ -153,7 +154,7 @@ internal sealed class VectorWal
             offset += frameBytes + ChecksumBytes;
         }
 
-        return Result.Success();
+        return offset < bytes.Length ? Truncate(files, walPath, bytes.AsMemory(0, offset)) : Result.Success();
     }
 
     private static int WriteFrame(Span<byte> destination, VectorWalOp op, byte[] payload)

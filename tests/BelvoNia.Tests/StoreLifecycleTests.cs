@@ -230,6 +230,33 @@ public sealed class StoreLifecycleTests
         Assert.Equal(1, metrics.GetCounter("belvonia_open_failures_total"));
     }
 
+    [Fact]
+    public void WritesAfterOpeningPastATornLastFrameSurviveTheNextOpen()
+    {
+        using var folder = new TempFolder();
+        var path = folder.File("store.mvec");
+        using (var db = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryCreateLive(new BelvoNiaCreateLiveOptions(path))))
+        {
+            Expect.Ok(db.TryRegisterCollection("a", 2, AnnMetric.L2));
+            Expect.Ok(db.TryUpsert(1, "a", [1f, 0f]));
+            Expect.Ok(db.TryUpsert(2, "a", [2f, 0f]));
+            Expect.Ok(db.TryCheckpoint());
+            Expect.Ok(db.TryUpsert(3, "a", [3f, 0f]));
+            Expect.Ok(db.TryUpsert(4, "a", [4f, 0f]));
+        }
+
+        var wal = File.ReadAllBytes(path + ".wal");
+        File.WriteAllBytes(path + ".wal", wal[..(wal.Length - 21)]);
+        using (var db = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryOpenLive(new BelvoNiaOpenLiveOptions(path))))
+        {
+            Assert.Equal([1UL, 2UL, 3UL], Expect.Ids(db.TrySearchExact("a", [0f, 0f], 10)));
+            Expect.Ok(db.TryUpsert(5, "a", [5f, 0f]));
+        }
+
+        using var reopened = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryOpenLive(new BelvoNiaOpenLiveOptions(path)));
+        Assert.Equal([1UL, 2UL, 3UL, 5UL], Expect.Ids(reopened.TrySearchExact("a", [0f, 0f], 10)));
+    }
+
     /// <summary>Registers, defines and indexes a field, upserts with payloads and sparse terms, configures HNSW, a tenant and an expiry.</summary>
     private static void WriteEverything(BelvoNiaLiveDatabase db)
     {
