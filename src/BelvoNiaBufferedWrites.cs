@@ -17,6 +17,8 @@ public sealed class BelvoNiaBufferedWrites : IBelvoNiaBufferedWrites
     /// </summary>
     private readonly Dictionary<string, List<VectorBulkUpsertItem>> _upserts = new(StringComparer.Ordinal);
     private readonly List<(ulong Id, string? CollectionName)> _deletes = [];
+    /// <summary>Points whose staged upsert a later delete dropped; their delete may find nothing live.</summary>
+    private readonly HashSet<ulong> _droppedUpserts = [];
     private bool _committed;
     private bool _disposed;
 
@@ -46,6 +48,7 @@ public sealed class BelvoNiaBufferedWrites : IBelvoNiaBufferedWrites
     public Result TryDelete(ulong pointId)
     {
         ThrowIfClosed();
+        DropStagedUpserts(pointId, _upserts.Values);
         _deletes.Add((pointId, null));
         return Result.Success();
     }
@@ -55,6 +58,7 @@ public sealed class BelvoNiaBufferedWrites : IBelvoNiaBufferedWrites
     {
         ThrowIfClosed();
         ArgumentException.ThrowIfNullOrWhiteSpace(collectionName);
+        DropStagedUpserts(pointId, _upserts.TryGetValue(collectionName, out var list) ? [list] : []);
         _deletes.Add((pointId, collectionName));
         return Result.Success();
     }
@@ -64,13 +68,14 @@ public sealed class BelvoNiaBufferedWrites : IBelvoNiaBufferedWrites
     {
         ThrowIfClosed();
         // Deletes replay before upserts, so a point deleted and then upserted in the same batch
-        // ends up present.
+        // ends up present; an upsert staged before a delete of its point was dropped when the
+        // delete was staged, so that point ends up absent.
         foreach ((ulong id, string? col) in _deletes)
         {
             Result del = col is null ? _live.TryDelete(id) : _live.TryDelete(id, col);
             // The first failure stops the commit; earlier deletes are already applied to the live
-            // database and are not rolled back.
-            if (del.IsError(out IError err))
+            // database and are not rolled back. A point that only this batch upserted is not live.
+            if (del.IsError(out IError err) && !(err.Code == "MVT_NOT_FOUND" && _droppedUpserts.Contains(id)))
             {
                 return Result.Error(err);
             }
@@ -96,6 +101,17 @@ public sealed class BelvoNiaBufferedWrites : IBelvoNiaBufferedWrites
         _disposed = true;
         _upserts.Clear();
         _deletes.Clear();
+    }
+
+    private void DropStagedUpserts(ulong pointId, IEnumerable<List<VectorBulkUpsertItem>> lists)
+    {
+        foreach (List<VectorBulkUpsertItem> list in lists)
+        {
+            if (list.RemoveAll(item => item.PointId == pointId) > 0)
+            {
+                _droppedUpserts.Add(pointId);
+            }
+        }
     }
 
     private Result FlushUpserts()

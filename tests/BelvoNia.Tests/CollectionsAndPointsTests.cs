@@ -215,7 +215,7 @@ public sealed class CollectionsAndPointsTests
     }
 
     [Fact]
-    public void BufferedWritesApplyDeletesThenUpsertsOnCommit()
+    public void BufferedWritesReplayInStagingOrderOnCommit()
     {
         using var db = Data.InMemory();
         Expect.Ok(db.TryRegisterCollection("docs", 2, AnnMetric.L2));
@@ -226,15 +226,18 @@ public sealed class CollectionsAndPointsTests
         Expect.Ok(batch.TryUpsert(1, "docs", [9f, 9f]));
         Expect.Ok(batch.TryDelete(1, "docs"));
         Expect.Ok(batch.TryDelete(2));
+        Expect.Ok(batch.TryUpsert(2, "docs", [7f, 7f]));
         Expect.Ok(batch.TryUpsert(3, "docs", [3f, 0f]));
+        Expect.Ok(batch.TryDelete(3));
+        Expect.Ok(batch.TryUpsert(4, "docs", [4f, 0f]));
         Assert.Equal(2, db.PointCount);
         Expect.Ok(batch.TryCommit());
-        Assert.Throws<InvalidOperationException>(() => batch.TryUpsert(4, "docs", [4f, 0f]));
+        Assert.Throws<InvalidOperationException>(() => batch.TryUpsert(5, "docs", [5f, 0f]));
         batch.Dispose();
 
-        Expect.Ok(db.TryGet(1, out var one));
-        Assert.Equal([9f, 9f], one!.Dense);
-        Assert.Equal([1ul, 3ul], Expect.Ids(db.TrySearchExact("docs", [0f, 0f], 5)).Order());
+        Expect.Ok(db.TryGet(2, out var two));
+        Assert.Equal([7f, 7f], two!.Dense);
+        Assert.Equal([2ul, 4ul], Expect.Ids(db.TrySearchExact("docs", [0f, 0f], 5)).Order());
 
         using (var dropped = Expect.Ok(db.TryBeginBufferedWrites()))
         {
