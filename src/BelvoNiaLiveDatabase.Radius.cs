@@ -86,13 +86,10 @@ public sealed partial class BelvoNiaLiveDatabase
             }
 
             builder.Add(new VectorExactHit(candidate.Id, s));
-            if (builder.Count >= cap)
-            {
-                break;
-            }
         }
 
-        return Result.Success(SortHitsDesc(builder));
+        // The cap keeps the best hits, so it is applied after sorting.
+        return Result.Success(SortHitsDesc(builder).Take(cap).ToImmutableArray());
     }
 
     /// <summary>

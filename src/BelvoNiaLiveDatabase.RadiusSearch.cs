@@ -91,8 +91,7 @@ public sealed partial class BelvoNiaLiveDatabase
     }
 
     /// <summary>
-    /// Scans linearly and stops at maxResults. The cap takes the first points in posting order, not
-    /// the best scores, and those are then sorted.
+    /// Scans linearly, sorts the hits, then keeps the best maxResults.
     /// </summary>
     private Result<ImmutableArray<VectorExactHit>> SearchMinScoreUnlocked(
         string collectionName,
@@ -133,13 +132,9 @@ public sealed partial class BelvoNiaLiveDatabase
                 }
 
                 builder.Add(new VectorExactHit(candidate.Id, s));
-                if (builder.Count >= cap)
-                {
-                    break;
-                }
             }
 
-            return Result.Success(SortHitsDesc(builder));
+            return Result.Success(SortHitsDesc(builder).Take(cap).ToImmutableArray());
         });
     }
 }

@@ -102,7 +102,8 @@ public sealed class DenseSearchTests
         float[][] vectors = [[0f, 0f], [1f, 0f], [0f, 2f], [3f, 0f], [0f, -0.5f]];
         using var l2 = Store(AnnMetric.L2, vectors);
         Assert.Equal([0ul, 4ul, 1ul], Expect.Ids(l2.TrySearchRadius("docs", [0f, 0f], 1f)));
-        Assert.Equal(2, Expect.Ok(l2.TrySearchRadius("docs", [0f, 0f], 1f, maxResults: 2)).Length);
+        Assert.Equal([0ul, 4ul], Expect.Ids(l2.TrySearchRadius("docs", [0f, 0f], 1f, maxResults: 2)));
+        Assert.Equal([0ul, 4ul], Expect.Ids(l2.TrySearchByMinScore("docs", [0f, 0f], -1f, maxResults: 2)));
         Assert.Equal([4ul, 0ul], Expect.Ids(l2.TrySearchRadius("docs", [0f, -0.4f], 0.5f)));
         Assert.Equal([0ul], Expect.Ids(l2.TrySearchRadius("docs", [0f, 0f], 1f, new PayloadEqFilter("tag", PayloadValue.Utf8String("even")), 1)));
 
