@@ -1,4 +1,5 @@
 using BelvoNia.Format;
+using BelvoNia.Model;
 using BelvoNia.Storage;
 using Robotico.Result;
 using Robotico.Result.Errors;
@@ -119,10 +120,13 @@ public sealed partial class BelvoNiaLiveDatabase
             {
             }
 
-            // _disposed is set even if the lock was not acquired. Readers that started earlier may
-            // then see the mapped slabs released while they are still using them.
+            // _disposed is set even if the lock was not acquired. The mapped slabs are released
+            // only under the lock, so a reader that started earlier never reads a released one.
             _disposed = true;
-            _state.ReleaseMappedSlabs();
+            if (acquired)
+            {
+                _state.ReleaseMappedSlabs();
+            }
         }
         finally
         {
@@ -194,6 +198,18 @@ public sealed partial class BelvoNiaLiveDatabase
         }
 
         _wal = wal!;
+        // The primary image has no section for the cost mode, so a cost-optimized mode is written
+        // again to the emptied WAL, where the next open replays it.
+        if (_state.CostMode == VectorCostMode.CostOptimized)
+        {
+            var kept = _wal.Append(VectorWalOp.SetCostMode, VectorWalCodec.EncodeSetCostMode((byte)_state.CostMode));
+            if (kept.IsError(out IError? keepError))
+            {
+                _metrics.Inc("belvonia_checkpoint_failures_total", 1, []);
+                return Result.Error(keepError!);
+            }
+        }
+
         try
         {
             // HNSW graphs are saved after the WAL reset. A failure here leaves the image and the

@@ -161,6 +161,7 @@ public static class BelvoNiaLiveDatabaseFactory
             // Only replay failures count here; earlier path, load or WAL-open errors return
             // without a metric.
             options.Metrics?.Inc("belvonia_open_failures_total");
+            live.Dispose();
             return Result.Error<BelvoNiaLiveDatabase>(replayError);
         }
 

@@ -55,9 +55,9 @@ public sealed class OperationsTests
             Expect.Ok(db.TryConfigureDiskAnn("warm"));
             Expect.Ok(db.TrySetCollectionMemoryBudget("warm", new CollectionMemoryBudget(50_000_000)));
             Expect.Ok(db.TryWarmCollection("warm"));
+            Expect.Ok(db.TrySetCostMode(VectorCostMode.CostOptimized));
             Expect.Ok(db.TryCheckpoint());
             Expect.Ok(db.TryEvictCollection("cold"));
-            Expect.Ok(db.TrySetCostMode(VectorCostMode.CostOptimized));
         }
 
         using var reopened = Expect.Ok(BelvoNiaLiveDatabaseFactory.TryOpenLive(new BelvoNiaOpenLiveOptions(path)));
