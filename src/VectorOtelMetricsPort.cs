@@ -48,10 +48,11 @@ public sealed class VectorOtelMetricsPort : IVectorMetricsPort
         if (_gauges.TryAdd(key, 0))
         {
             var captured = key;
-            // The gauge is created under the combined key rather than the plain name, so tags are
-            // encoded into the instrument name and the callback reports no tags.
-            _meter.CreateObservableGauge(key, () =>
-                _gaugeValues.GetValueOrDefault(captured));
+            var tagList = ToTags(tags);
+            // The gauge is created under the plain name, and the combined key only picks its value,
+            // so the callback reports the tags as the measurement's dimensions.
+            _meter.CreateObservableGauge(name, () =>
+                new Measurement<double>(_gaugeValues.GetValueOrDefault(captured), tagList));
         }
     }
 

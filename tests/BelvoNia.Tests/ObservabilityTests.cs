@@ -70,17 +70,23 @@ public sealed class ObservabilityTests
                 counters[instrument.Name] = counters.GetValueOrDefault(instrument.Name) + value;
             }
         });
-        listener.SetMeasurementEventCallback<double>((instrument, _, _, _) =>
+        listener.SetMeasurementEventCallback<double>((instrument, _, tags, _) =>
         {
             lock (histograms)
             {
                 histograms.Add(instrument.Name);
+                foreach (var tag in tags)
+                {
+                    histograms.Add($"{instrument.Name} {tag.Key}={tag.Value}");
+                }
             }
         });
         listener.Start();
 
         using var folder = new TempFolder();
-        Exercise(folder, new VectorOtelMetricsPort("BelvoNia.Tests.Otel"), NullVectorLogPort.Instance);
+        var port = new VectorOtelMetricsPort("BelvoNia.Tests.Otel");
+        Exercise(folder, port, NullVectorLogPort.Instance);
+        port.Set("belvonia_tagged", 4, ("collection", "docs"));
         listener.RecordObservableInstruments();
 
         Assert.Equal(2, counters["belvonia_opens_total"]);
@@ -88,6 +94,7 @@ public sealed class ObservabilityTests
         Assert.Equal(1, counters["belvonia_backups_total"]);
         Assert.Contains("belvonia_search_latency_ms", histograms);
         Assert.Contains("belvonia_draining", histograms);
+        Assert.Contains("belvonia_tagged collection=docs", histograms);
     }
 
     [Fact]
