@@ -142,7 +142,7 @@ internal sealed class PayloadSecondaryIndex
         offset += 4;
         // A negative count is rejected, and the ids must fit in the remaining bytes before any are
         // read.
-        if (count < 0 || offset + count * 8 > blob.Length) return false;
+        if (count < 0 || offset + count * 8L > blob.Length) return false;
         for (var i = 0; i < count; i++)
         {
             ids.Add(System.Buffers.Binary.BinaryPrimitives.ReadUInt64LittleEndian(blob.Slice(offset, 8)));

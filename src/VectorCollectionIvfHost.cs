@@ -116,15 +116,24 @@ internal sealed class VectorCollectionIvfHost(
         }
 
         var dense = posting.DenseSpan;
+        // A failed encode leaves the slot without codes, so the host goes stale as on a failed
+        // insert.
         if (PqParameters?.Residual != true)
         {
-            Quantizer.TryEncodeAt(postingIndex, dense);
+            if (Quantizer.TryEncodeAt(postingIndex, dense).IsError(out _))
+            {
+                MarkStaleOnMutation();
+            }
+
             return;
         }
 
         // Residual mode encodes the vector minus its assigned centroid, matching how the quantizer
         // was trained.
-        Quantizer.TryEncodeAt(postingIndex, ResidualAgainstAssigned(postingIndex, dense));
+        if (Quantizer.TryEncodeAt(postingIndex, ResidualAgainstAssigned(postingIndex, dense)).IsError(out _))
+        {
+            MarkStaleOnMutation();
+        }
     }
 
     private float[] ResidualAgainstAssigned(int postingIndex, ReadOnlySpan<float> dense)

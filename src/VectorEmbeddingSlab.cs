@@ -91,10 +91,11 @@ internal sealed class VectorEmbeddingSlab : IDisposable
     private Result TryInstallImported(ReadOnlySpan<byte> blob, int offset, int dims, int nextSlot, int live)
     {
         // Each slot entry is 12 bytes (ulong id plus int slot). The check below rejects any size
-        // claim that exceeds the blob before any state is touched.
-        var slotsBytes = live * 12;
-        var dataBytes = nextSlot * dims * sizeof(float);
-        if (dims < 1 || nextSlot < 0 || live < 0 || offset + slotsBytes + dataBytes > blob.Length)
+        // claim that exceeds the blob before any state is touched. Zero dims, with no points, is a
+        // slab exported before its first upsert.
+        var slotsBytes = live * 12L;
+        var dataBytes = (long)nextSlot * dims * sizeof(float);
+        if (dims < 0 || (dims == 0 && live > 0) || nextSlot < 0 || live < 0 || offset + slotsBytes + dataBytes > blob.Length)
         {
             return Result.Error(VectorErrors.Argument("Slab header is truncated."));
         }
@@ -310,9 +311,9 @@ internal sealed class VectorEmbeddingSlab : IDisposable
             return false;
         }
 
-        // The mapping must be released before the temp file can replace the mapped path.
-        _mapped.Dispose();
-        _mapped = null;
+        // The mapping must be released before the temp file can replace the mapped path. Its
+        // floats are kept on the heap first, so a failed swap or reopen loses no vector.
+        DetachMappedToHeap();
         try
         {
             File.Move(tmp, path, overwrite: true);
@@ -416,8 +417,9 @@ internal sealed class VectorEmbeddingSlab : IDisposable
             return false;
         }
 
-        _mapped.Dispose();
-        _mapped = null;
+        // The floats are kept on the heap before the mapping is released, so a failed move or
+        // reopen falls back to the heap path with every vector.
+        DetachMappedToHeap();
         try
         {
             File.Move(tmp, path, overwrite: true);
