@@ -6,7 +6,7 @@ using Robotico.Result;
 namespace BelvoNia;
 
 /// <summary>
-/// Checkpoints 1-2 surface: format constants and the published metric lock.
+/// Format constants and the published metric lock.
 /// </summary>
 public static class BelvoNiaFoundations
 {

@@ -8,7 +8,7 @@ using Robotico.Result.Errors;
 
 namespace BelvoNia;
 
-/// <summary>live slice: writable collections, points, payload index, ANN search (dense + sparse + hybrid).</summary>
+/// <summary>Live database: writable collections, points, payload index, ANN search (dense + sparse + hybrid).</summary>
 public sealed partial class BelvoNiaLiveDatabase : IBelvoNiaLiveSession
 {
     /// <summary>

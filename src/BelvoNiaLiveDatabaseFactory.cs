@@ -5,7 +5,7 @@ using Robotico.Result.Errors;
 
 namespace BelvoNia;
 
-/// <summary>Factory for opening `.mvec` snapshots read-only (T02 reboot path).</summary>
+/// <summary>Factory for creating, opening and restoring `.mvec` stores, live or read-only.</summary>
 public static class BelvoNiaLiveDatabaseFactory
 {
     /// <summary>Loads the latest committed primary snapshot without mutating disk.</summary>
@@ -200,7 +200,7 @@ public static class BelvoNiaLiveDatabaseFactory
             activeFiles);
     }
 
-    /// <summary>Reads a T06 backup manifest without materializing restore files.</summary>
+    /// <summary>Reads a backup manifest without materializing restore files.</summary>
     public static Result<VectorBackupManifest> TryReadBackupManifest(
         string backupRootPath,
         IFileAccessPort? fileAccess = null)
@@ -222,7 +222,7 @@ public static class BelvoNiaLiveDatabaseFactory
         return Result.Success(contents.Item1);
     }
 
-    /// <summary>Restores a T06 backup to a destination store and opens it as a live database.</summary>
+    /// <summary>Restores a backup to a destination store and opens it as a live database.</summary>
     public static Result<BelvoNiaLiveDatabase> TryRestoreLive(
         BelvoNiaRestoreLiveOptions options,
         IFileAccessPort? fileAccess = null)

@@ -19,33 +19,33 @@ public sealed class BelvoNiaOpenLiveOptions
     /// <summary>Optional explicit WAL path (null selects <c>{database}.wal</c>).</summary>
     public string? WalFilePath { get; init; }
 
-    /// <summary>Optional metrics sink for T02 emission (open/search/replay).</summary>
+    /// <summary>Optional metrics sink (open/search/replay).</summary>
     public IVectorMetricsPort? Metrics { get; init; }
 
     /// <summary>Optional structured log sink.</summary>
     public IVectorLogPort? Log { get; init; }
 
-    /// <summary>Optional sparse scorer port (T05); defaults to 02-enhanced BM25.</summary>
+    /// <summary>Optional sparse scorer port; defaults to the built-in BM25 scorer.</summary>
     public ISparseScorerPort? SparseScorer { get; init; }
 
     /// <summary>Optional TTL GC interval while open (zero disables background GC).</summary>
     public TimeSpan TtlSweepInterval { get; init; }
 
-    /// <summary>T02 SLA: p95 search latency ceiling in ms (0 = disabled).</summary>
+    /// <summary>Search p95 latency ceiling in ms (0 = disabled).</summary>
     public double MaxSearchP95Milliseconds { get; init; }
 
-    /// <summary>Optional bounded RAG eval sink (T05).</summary>
+    /// <summary>Optional bounded RAG eval sink.</summary>
     public IVectorRagEvalPort? RagEval { get; init; }
 
-    /// <summary>Optional snapshot ship strategy (T03); wired after primary publish.</summary>
+    /// <summary>Optional snapshot ship strategy; wired after primary publish.</summary>
     public IVectorSnapshotShipPort? SnapshotShip { get; init; }
 
     /// <summary>Minimum interval between snapshot ships (zero = every successful checkpoint).</summary>
     public TimeSpan SnapshotShipInterval { get; init; }
 
-    /// <summary>Root directory for T06 backup bundles used by ship/recovery.</summary>
+    /// <summary>Root directory for backup bundles used by ship/recovery.</summary>
     public string? SnapshotShipRoot { get; init; }
 
-    /// <summary>Optional error-budget alert sink (T02).</summary>
+    /// <summary>Optional error-budget alert sink.</summary>
     public IVectorBudgetAlertPort? BudgetAlerts { get; init; }
 }

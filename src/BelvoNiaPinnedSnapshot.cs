@@ -7,7 +7,7 @@ using Robotico.Result.Errors;
 
 namespace BelvoNia;
 
-/// <summary>Immutable post-replay corpus view for T04's legacy-facade pin semantics.</summary>
+/// <summary>Immutable view of the corpus as it stood after replay, fixed at pin time.</summary>
 public sealed class BelvoNiaPinnedSnapshot : IBelvoNiaExactSnapshot, IDisposable
 {
     /// <summary>
@@ -84,7 +84,7 @@ public sealed class BelvoNiaPinnedSnapshot : IBelvoNiaExactSnapshot, IDisposable
         return Result.Error(VectorErrors.NotFound($"Point {pointId} is not in this snapshot."));
     }
 
-    /// <summary>Exact kNN on the frozen slab (T04 default dense kind).</summary>
+    /// <summary>Exact kNN on the frozen slab.</summary>
     public Result<ImmutableArray<VectorExactHit>> TrySearchExact(
         string collectionName,
         float[] query,

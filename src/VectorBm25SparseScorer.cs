@@ -9,7 +9,7 @@ using Robotico.Result.Errors;
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[OPEN-CHOICE]</c> Default BM25 scorer for hybrid sparse candidate generation (Qdrant-style
+/// Default BM25 scorer for hybrid sparse candidate generation (Qdrant-style
 /// fixed <c>k1</c>/<c>b</c> knobs). Swappable via <see cref="ISparseScorerPort"/> mediator.
 /// </summary>
 public sealed class VectorBm25SparseScorer : ISparseScorerPort

@@ -3,7 +3,7 @@ using BelvoNia.Model;
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[STABLE-CORE]</c> One dense+payload+sparse slice for <see cref="VectorEngine.BulkUpsert"/>.
+/// One dense+payload+sparse slice for <see cref="IBelvoNiaMutations.TryUpsertBatch"/>.
 /// </summary>
 public sealed class VectorBulkUpsertItem
 {

@@ -1,7 +1,7 @@
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[TUNABLE]</c> Batching and parallel apply knobs for bulk ingest. Defaults preserve the
+/// Batching and parallel apply knobs for bulk ingest. Defaults preserve the
 /// historical sequential per-point apply loop when <see cref="MaxDegreeOfParallelism"/> = 1.
 /// </summary>
 public sealed class VectorBulkUpsertOptions

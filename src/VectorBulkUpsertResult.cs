@@ -1,7 +1,7 @@
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[STABLE-CORE]</c> Outcome of <see cref="VectorEngine.BulkUpsert"/> on an engine-backed
+/// Outcome of <see cref="IBelvoNiaMutations.TryUpsertBatch"/> on an engine-backed
 /// ingest queue. Rejections surface backpressure; collection errors abort the command.
 /// </summary>
 public sealed class VectorBulkUpsertResult

@@ -6,7 +6,7 @@ using Lorrovex.Ann;
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[STABLE-CORE]</c> Lazy collection-scoped ANN source/candidate view. The wrapper borrows
+/// Lazy collection-scoped ANN source/candidate view. The wrapper borrows
 /// dense storage from the column store; only minimal candidate wrappers are allocated when
 /// enumerated or indexed.
 /// </summary>

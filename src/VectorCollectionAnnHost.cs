@@ -7,7 +7,7 @@ using Robotico.Result.Errors;
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[STABLE-CORE]</c> Dense-HNSW serving role: owns one collection index plus ready
+/// Dense-HNSW serving role: owns one collection index plus ready
 /// state. Lorrovex's DiskANN/quantized roles share the same host shape at their lanes.
 /// </summary>
 internal sealed class VectorCollectionAnnHost

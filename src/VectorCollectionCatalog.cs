@@ -8,7 +8,7 @@ using Robotico.Result.Errors;
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[STABLE-CORE]</c> In-memory name↔id surface for registered collections, including drop
+/// In-memory name↔id surface for registered collections, including drop
 /// tombstones so ids stay stable and never recycle. Replay seeds it from durable WAL frames.
 /// </summary>
 internal sealed class VectorCollectionCatalog

@@ -8,7 +8,7 @@ using Robotico.Result.Errors;
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[STABLE-CORE]</c> DiskANN/Vamana serving role. Graph may commit while raw posting tables
+/// DiskANN/Vamana serving role. Graph may commit while raw posting tables
 /// are hot; pointer-sweep eviction follows steady writes without blocking foreground commits.
 /// Cold restart installs a near-free stub and defers bulk map proportional to graph bytes only.
 /// </summary>
@@ -78,7 +78,7 @@ internal sealed class VectorCollectionDiskAnnHost(
     }
 
     /// <summary>
-    /// <c>[TUNABLE]</c> Cold pointer-sweep hook: drops adjacency and vector spans while keeping
+    /// Cold pointer-sweep hook: drops adjacency and vector spans while keeping
     /// the durable graph blob available for faster warm repopulate than full rebuild.
     /// </summary>
     public void EvictToCold()
@@ -90,7 +90,7 @@ internal sealed class VectorCollectionDiskAnnHost(
     }
 
     /// <summary>
-    /// <c>[TUNABLE]</c> Mild-cool hook under high water while graph remains resident.
+    /// Mild-cool hook under high water while graph remains resident.
     /// </summary>
     public void DemoteToWarm()
     {

@@ -8,7 +8,7 @@ using Robotico.Result.Errors;
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[STABLE-CORE]</c> Coarse-to-fine serving role over a predicate-visited window:
+/// Coarse-to-fine serving role over a predicate-visited window:
 /// trained coarse centroids (IVF) with optional PQ codes on those posting slots. Coarse probe
 /// re-ranks candidates with exact distance; optional PQ refines or overfetches the coarse leg.
 /// </summary>

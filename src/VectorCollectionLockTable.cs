@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[OPEN-CHOICE]</c> Per-collection reader-writer locks so exact/ANN/PQ/IVF running per
+/// Per-collection reader-writer locks so exact/ANN/PQ/IVF running per
 /// collection proceed in parallel under the same read API while catalog creation races safely.
 /// A point mutation write-locks only its collection; vertical search fan-out uses the snapshot.
 /// </summary>

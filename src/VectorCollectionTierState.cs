@@ -3,7 +3,7 @@ using BelvoNia.Model;
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[STABLE-CORE]</c> Per-collection cold-start lifecycle state (lives under the collection
+/// Per-collection cold-start lifecycle state (lives under the collection
 /// write lock). Cold/Mapping are reported as Warming in the public tier vocabulary.
 /// </summary>
 internal sealed class VectorCollectionTierState

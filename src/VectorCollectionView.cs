@@ -4,10 +4,8 @@ using BelvoNia.Model;
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[OPEN-CHOICE]</c> Shard-shaped read surface for a registered vector collection.
+/// Shard-shaped read surface for a registered vector collection.
 /// A collection is the unit of ingest, ANN serving, introspection, and future shard assignment.
-/// This view lets <see cref="VectorEngine"/> generalize without breaking its constructor-seeded
-/// <c>"default"</c> convenience lane.
 /// </summary>
 public sealed class VectorCollectionView
 {

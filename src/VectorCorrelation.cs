@@ -3,7 +3,7 @@ using System;
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[STABLE-CORE]</c> Every explainable engine fact can be joined to one host trace/log id.
+/// Every explainable engine fact can be joined to one host trace/log id.
 /// </summary>
 internal static class VectorCorrelation
 {

@@ -5,8 +5,8 @@ using System.Threading.Tasks;
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[STABLE-CORE]</c> CPU ceiling for LINQ parallel sections. Host-configured
-/// <see cref="ParallelOptions.MaxDegreeOfParallelism"/> (from <see cref="NumaTopology"/> admission)
+/// CPU ceiling for LINQ parallel sections. Host-configured
+/// <see cref="ParallelOptions.MaxDegreeOfParallelism"/> (from <see cref="VectorNuma.Topology"/> admission)
 /// still wins; this only injects a cancellation token when the caller omitted one.
 /// </summary>
 internal static class VectorCpu

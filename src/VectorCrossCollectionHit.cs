@@ -1,7 +1,7 @@
 namespace BelvoNia;
 
 /// <summary>
-/// <c>[STABLE-CORE]</c> One ranked point from a catalog-wide exact search.
+/// One ranked point from a catalog-wide exact search.
 /// </summary>
 public readonly struct VectorCrossCollectionHit
 {

@@ -436,7 +436,7 @@ internal sealed class VectorLiveState
     /// <summary>Average sparse length over docs with non-empty terms (O(1) incremental counters, ceiling rounded).</summary>
     public double SparseAverageLength(uint collectionId) => _sparsePostings.AverageLength(collectionId);
 
-    /// <summary>Snapshots per-point sparse bag-of-words state (checkpoint section 14).</summary>
+    /// <summary>Snapshots per-point sparse bag-of-words state for checkpoint.</summary>
     public ImmutableArray<VectorSparsePointRecord> SnapshotSparsePoints()
     {
         ImmutableArray<VectorSparsePointRecord>.Builder b = ImmutableArray.CreateBuilder<VectorSparsePointRecord>(_points.SparseCount);
@@ -813,13 +813,13 @@ internal sealed class VectorLiveState
             .ThenBy(k => k.Field, StringComparer.Ordinal)
             .Select(k => (k.CollectionId, k.Field)));
 
-    /// <summary>ANN configuration rows for checkpoint (HNSW sections 10–11).</summary>
+    /// <summary>HNSW configuration rows for checkpoint.</summary>
     public ImmutableArray<VectorHnswConfigEntry> SnapshotHnswConfigs() =>
         ImmutableArray.ToImmutableArray(_annHosts
             .OrderBy(kv => kv.Key)
             .Select(kv => kv.Value.ToConfigEntry(kv.Key)));
 
-    /// <summary>IVF/IVF-PQ configuration rows for checkpoint (sections 25–26).</summary>
+    /// <summary>IVF/IVF-PQ configuration rows for checkpoint.</summary>
     public ImmutableArray<VectorIvfConfigEntry> SnapshotIvfConfigs() =>
         ImmutableArray.ToImmutableArray(_ivfHosts
             .OrderBy(kv => kv.Key)
@@ -1023,8 +1023,8 @@ internal sealed class VectorLiveState
     }
 
     /// <summary>
-    /// Configure from the WAL always requests ready. The Ready flag from tuple item 1 is the
-    /// collection id, and the rest follow TryCreate's order.
+    /// Configure from the WAL always requests ready. Tuple item 1 is the collection id, and the
+    /// rest follow TryCreate's order.
     /// </summary>
     private Result ApplyConfigureHnsw(byte[] payload)
     {
