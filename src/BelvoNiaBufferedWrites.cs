@@ -82,9 +82,9 @@ public sealed class BelvoNiaBufferedWrites : IBelvoNiaBufferedWrites
         }
 
         Result flushed = FlushUpserts();
-        if (flushed.IsError(out IError flush))
+        if (flushed.IsError(out IError flushError))
         {
-            return Result.Error(flush);
+            return Result.Error(flushError);
         }
 
         // Only a fully successful commit closes the batch; after a failure the batch stays open

@@ -53,7 +53,7 @@ public sealed partial class BelvoNiaLiveDatabase
         }
 
         IReadOnlyList<AnnExactCandidate> postings = _state.CollectCandidates(entry.CollectionId, allow);
-        return RunAnn(query, postings, (AnnMetric)entry.Metric, k);
+        return RunExactKnn(query, postings, (AnnMetric)entry.Metric, k);
     }
 
     /// <summary>
@@ -65,7 +65,7 @@ public sealed partial class BelvoNiaLiveDatabase
         IReadOnlyList<AnnExactCandidate> postings = _state.CollectCandidates(entry.CollectionId);
         // The search asks for at least postings.Count hits, so every candidate is ranked before
         // filtering and no match is lost.
-        var knn = RunAnn(query, postings, (AnnMetric)entry.Metric, Math.Max(k, postings.Count));
+        var knn = RunExactKnn(query, postings, (AnnMetric)entry.Metric, Math.Max(k, postings.Count));
         if (!knn.IsSuccess(out ImmutableArray<VectorExactHit> hits, out IError? knnError))
         {
             return Result.Error<ImmutableArray<VectorExactHit>>(knnError!);
@@ -198,7 +198,7 @@ public sealed partial class BelvoNiaLiveDatabase
     /// <summary>
     /// Exact brute-force kNN. The hits come back in the router's ranked order.
     /// </summary>
-    private static Result<ImmutableArray<VectorExactHit>> RunAnn(
+    private static Result<ImmutableArray<VectorExactHit>> RunExactKnn(
         float[] query,
         IReadOnlyList<AnnExactCandidate> candidates,
         AnnMetric metric,

@@ -356,7 +356,7 @@ public sealed partial class BelvoNiaLiveDatabase
 
         var postings = _state.CollectCandidates(entry!.CollectionId, allow);
         var metric = (AnnMetric)entry.Metric;
-        return ParallelExactQueries(queries, i => RunAnn(queries[i], postings, metric, k));
+        return ParallelExactQueries(queries, i => RunExactKnn(queries[i], postings, metric, k));
     }
 
     /// <summary>

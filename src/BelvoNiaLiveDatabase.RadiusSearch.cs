@@ -29,9 +29,9 @@ public sealed partial class BelvoNiaLiveDatabase
                 "Radius must be a finite non-negative distance. Hint: use L2 metres/units or Cosine (1-sim)."));
         }
 
-        var sw = System.Diagnostics.Stopwatch.GetTimestamp();
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
         var result = ReadCollection(collectionName, () => SearchRadiusUnlocked(collectionName, query, radius, filter, maxResults));
-        ObserveSearch(sw, collectionName);
+        ObserveSearch(started, collectionName);
         return result;
     }
 
@@ -51,9 +51,9 @@ public sealed partial class BelvoNiaLiveDatabase
             return Result.Error<ImmutableArray<VectorExactHit>>(VectorErrors.Argument("minScore must be a finite Ann score (higher is better)."));
         }
 
-        var sw = System.Diagnostics.Stopwatch.GetTimestamp();
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
         var result = ReadCollection(collectionName, () => SearchMinScoreUnlocked(collectionName, query, minScore, filter, maxResults));
-        ObserveSearch(sw, collectionName);
+        ObserveSearch(started, collectionName);
         return result;
     }
 

@@ -270,9 +270,9 @@ public sealed partial class BelvoNiaLiveDatabase
         VectorFilterStrategy strategy = VectorFilterStrategy.PreFilter)
     {
         ArgumentNullException.ThrowIfNull(query);
-        var sw = System.Diagnostics.Stopwatch.GetTimestamp();
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
         var result = ReadCollection(collectionName, () => SearchExactUnlocked(collectionName, query, k, filter, strategy));
-        ObserveSearch(sw, collectionName);
+        ObserveSearch(started, collectionName);
         return result;
     }
 
@@ -287,9 +287,9 @@ public sealed partial class BelvoNiaLiveDatabase
         VectorFilterStrategy strategy = VectorFilterStrategy.PreFilter)
     {
         ArgumentNullException.ThrowIfNull(queries);
-        var sw = System.Diagnostics.Stopwatch.GetTimestamp();
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
         var result = ReadCollection(collectionName, () => SearchExactBatchUnlocked(collectionName, queries, k, filter, strategy));
-        ObserveSearch(sw, collectionName);
+        ObserveSearch(started, collectionName);
         return result;
     }
 
@@ -317,37 +317,37 @@ public sealed partial class BelvoNiaLiveDatabase
         PayloadFilter? filter = null)
     {
         ArgumentNullException.ThrowIfNull(query);
-        var sw = System.Diagnostics.Stopwatch.GetTimestamp();
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
         if (TryPublishedHnsw(collectionName, filter, out var published))
         {
-            var prePublish = WithAdmission(published.CollectionId, () =>
+            var publishedResult = WithAdmission(published.CollectionId, () =>
                 VectorAnnQueryRouter.MapHits(published.Index.TrySearch(query, k, published.EfSearch)));
-            ObserveSearch(sw, collectionName);
-            if (prePublish.IsSuccess(out var prePublishHits, out _))
+            ObserveSearch(started, collectionName);
+            if (publishedResult.IsSuccess(out var publishedHits, out _))
             {
-                _ragEval.Record(collectionName, query, prePublishHits!, correlationId: null);
+                _ragEval.Record(collectionName, query, publishedHits!, correlationId: null);
             }
 
-            return prePublish;
+            return publishedResult;
         }
 
         // The id is resolved under the lock but admission runs after the lock is released. The
         // collection could change in between, and the next search step catches that.
         var resolveId = ReadCollection(collectionName, () =>
         {
-            var name = _state.TryResolveCollection(collectionName);
-            return name.IsSuccess(out VectorCatalogEntry? entry, out IError? nameError)
+            var resolved = _state.TryResolveCollection(collectionName);
+            return resolved.IsSuccess(out VectorCatalogEntry? entry, out IError? nameError)
                 ? Result.Success(entry!.CollectionId)
                 : Result.Error<uint>(nameError!);
         });
         if (!resolveId.IsSuccess(out uint cid, out IError? resolveErr))
         {
-            ObserveSearch(sw, collectionName);
+            ObserveSearch(started, collectionName);
             return Result.Error<ImmutableArray<VectorExactHit>>(resolveErr!);
         }
 
         var admitted = WithAdmission(cid, () => SearchAfterAdmission(collectionName, query, k, filter));
-        ObserveSearch(sw, collectionName);
+        ObserveSearch(started, collectionName);
         if (admitted.IsSuccess(out var admittedHits, out _))
         {
             _ragEval.Record(collectionName, query, admittedHits!, correlationId: null);

@@ -16,9 +16,9 @@ public sealed partial class BelvoNiaLiveDatabase
         VectorBm25Parameters? bm25 = null)
     {
         ArgumentNullException.ThrowIfNull(query);
-        var sw = System.Diagnostics.Stopwatch.GetTimestamp();
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
         var result = ReadCollection(collectionName, () => SearchSparseUnlocked(collectionName, query, k, filter, bm25));
-        ObserveSearch(sw, collectionName);
+        ObserveSearch(started, collectionName);
         return result;
     }
 
@@ -62,10 +62,10 @@ public sealed partial class BelvoNiaLiveDatabase
     {
         ArgumentNullException.ThrowIfNull(denseQuery);
         ArgumentNullException.ThrowIfNull(sparseQuery);
-        var sw = System.Diagnostics.Stopwatch.GetTimestamp();
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
         var result = ReadCollection(collectionName, () =>
             SearchHybridUnlocked(collectionName, denseQuery, sparseQuery, k, filter, options ?? VectorHybridOptions.Default, rerank));
-        ObserveSearch(sw, collectionName);
+        ObserveSearch(started, collectionName);
         return result;
     }
 

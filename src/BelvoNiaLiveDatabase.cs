@@ -129,12 +129,12 @@ public sealed partial class BelvoNiaLiveDatabase : IBelvoNiaLiveSession
             _state.SnapshotPoints().Where(p => ids!.Contains(p.CollectionId)).ToList(),
             _state.SnapshotPayloadSchema().Where(s => ids!.Contains(s.CollectionId)).ToList(),
             _state.SnapshotPayloads().Where(p => p.CollectionId is { } c && ids!.Contains(c)).ToList(),
-            _state.SnapshotIndexedFields().Where(f => ids!.Contains(f.Item1)).ToList(),
+            _state.SnapshotIndexedFields().Where(f => ids!.Contains(f.CollectionId)).ToList(),
             _state.SnapshotHnswConfigs().Where(c => ids!.Contains(c.CollectionId)).ToList(),
             _state.SnapshotIvfConfigs().Where(c => ids!.Contains(c.CollectionId)).ToList(),
             _state.SnapshotSparsePoints().Where(s => s.CollectionId is { } c && ids!.Contains(c)).ToList(),
             _state.SnapshotTenants(),
-            _state.SnapshotTenantBindings().Where(b => ids!.Contains(b.Item1)).ToList(),
+            _state.SnapshotTenantBindings().Where(b => ids!.Contains(b.CollectionId)).ToList(),
             _state.SnapshotDiskAnnConfigs().Where(c => ids!.Contains(c.CollectionId)).ToList(),
             _state.SnapshotTierConfigs().Where(c => ids!.Contains(c.CollectionId)).ToList(),
             _state.SnapshotTtl().Where(t => t.CollectionId is { } c && ids!.Contains(c)).ToList());
@@ -152,7 +152,7 @@ public sealed partial class BelvoNiaLiveDatabase : IBelvoNiaLiveSession
             _files.WriteAllBytesAtomic(primaryPath, bytes!);
             // The WAL is empty because the encoded image already holds every applied change.
             _files.WriteAllBytesAtomic(walPath, Array.Empty<byte>());
-            _files.WriteAllBytesAtomic(VectorBackupPaths.Combine(options.BackupRootPath, "backup.manifest"), VectorBackupManifestCodec.Encode(manifest));
+            _files.WriteAllBytesAtomic(VectorBackupPaths.Combine(options.BackupRootPath, VectorBackupPaths.ManifestFileName), VectorBackupManifestCodec.Encode(manifest));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -489,9 +489,9 @@ public sealed partial class BelvoNiaLiveDatabase : IBelvoNiaLiveSession
         int count)
     {
         var plan = new BulkSlicePlan(count);
-        for (var local = 0; local < count; local++)
+        for (var i = 0; i < count; i++)
         {
-            var item = items[offset + local];
+            var item = items[offset + i];
             // A null Dense throws rather than returning an error. The whole call aborts, and
             // earlier slices stay committed.
             ArgumentNullException.ThrowIfNull(item.Dense, nameof(items));

@@ -183,14 +183,14 @@ public static class BelvoNiaLiveDatabaseFactory
         var activeFiles = new InMemoryFileAccessPort();
         // A blank name gets a unique generated path; otherwise the name gets the .mvec extension,
         // matched case-sensitively, so "a.MVEC" becomes "a.MVEC.mvec".
-        var label = string.IsNullOrWhiteSpace(name)
+        var databasePath = string.IsNullOrWhiteSpace(name)
             ? $"/memory/{Guid.NewGuid():N}.mvec"
             : name.EndsWith(".mvec", StringComparison.Ordinal)
                 ? name
                 : name + ".mvec";
 
         return TryCreateLive(
-            new BelvoNiaCreateLiveOptions(label)
+            new BelvoNiaCreateLiveOptions(databasePath)
             {
                 Metrics = metrics,
                 Log = log,
@@ -219,7 +219,7 @@ public static class BelvoNiaLiveDatabaseFactory
         }
 
         // The bundle is read in full, but only the manifest part of the result is returned.
-        return Result.Success(contents.Item1);
+        return Result.Success(contents.Manifest);
     }
 
     /// <summary>Restores a backup to a destination store and opens it as a live database.</summary>
@@ -257,8 +257,8 @@ public static class BelvoNiaLiveDatabaseFactory
         // failure leaves those files on disk.
         var materialized = VectorBackupBundle.TryMaterializeRestore(
             files,
-            contents.Item2,
-            contents.Item3,
+            contents.Primary,
+            contents.Wal,
             options.DestinationDatabaseFilePath,
             destWal);
         if (materialized.IsError(out var materializeError))
@@ -266,7 +266,7 @@ public static class BelvoNiaLiveDatabaseFactory
             return FailRestore(options, materializeError);
         }
 
-        return OpenRestoredLive(options, files, destWal, contents.Item1);
+        return OpenRestoredLive(options, files, destWal, contents.Manifest);
     }
 
     private static Result<BelvoNiaLiveDatabase> OpenRestoredLive(

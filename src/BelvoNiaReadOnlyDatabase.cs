@@ -152,8 +152,8 @@ public sealed class BelvoNiaReadOnlyDatabase : IAsyncDisposable, IDisposable
             return Result.Error<ImmutableArray<VectorExactHit>>(resolveError!);
         }
 
-        var candAccumResult = TryCollectExactCandidates(resolved!, filter);
-        if (!candAccumResult.IsSuccess(out var candidates, out var candError))
+        var candidatesResult = TryCollectExactCandidates(resolved!, filter);
+        if (!candidatesResult.IsSuccess(out var candidates, out var candError))
         {
             return Result.Error<ImmutableArray<VectorExactHit>>(candError!);
         }
@@ -205,8 +205,8 @@ public sealed class BelvoNiaReadOnlyDatabase : IAsyncDisposable, IDisposable
 
         // Candidates are collected once and shared read-only by all parallel queries, so every
         // query in the batch sees the same expiry cut-off and filter result.
-        var candAccumResult = TryCollectExactCandidates(resolved!, filter);
-        if (!candAccumResult.IsSuccess(out var candidates, out var candError))
+        var candidatesResult = TryCollectExactCandidates(resolved!, filter);
+        if (!candidatesResult.IsSuccess(out var candidates, out var candError))
         {
             return Result.Error<ImmutableArray<ImmutableArray<VectorExactHit>>>(candError!);
         }
@@ -231,16 +231,16 @@ public sealed class BelvoNiaReadOnlyDatabase : IAsyncDisposable, IDisposable
                     annMetric,
                     k);
 
-                if (!searchResult.IsSuccess(out var hitsArr, out var se))
+                if (!searchResult.IsSuccess(out var hits, out var searchError))
                 {
                     // Only the first failure is kept; other queries keep running and their results
                     // are discarded when any query fails.
-                    Interlocked.CompareExchange(ref fatal, se, null);
+                    Interlocked.CompareExchange(ref fatal, searchError, null);
                     return;
                 }
 
-                var builder = ImmutableArray.CreateBuilder<VectorExactHit>(hitsArr.Length);
-                foreach (var h in hitsArr)
+                var builder = ImmutableArray.CreateBuilder<VectorExactHit>(hits.Length);
+                foreach (var h in hits)
                 {
                     builder.Add(new VectorExactHit(h.Id, h.Score));
                 }
@@ -302,9 +302,9 @@ public sealed class BelvoNiaReadOnlyDatabase : IAsyncDisposable, IDisposable
                 var matchResult = PayloadFilterEvaluator.TryMatch(filter, doc, schema);
                 // A filter evaluation error aborts the whole collection pass instead of skipping
                 // the point.
-                if (!matchResult.IsSuccess(out var matched, out var mErr))
+                if (!matchResult.IsSuccess(out var matched, out var matchError))
                 {
-                    return Result.Error<List<AnnExactCandidate>>(mErr!);
+                    return Result.Error<List<AnnExactCandidate>>(matchError!);
                 }
 
                 if (!matched)

@@ -42,16 +42,16 @@ public sealed class InMemoryVectorLogPort : IVectorLogPort
     {
         using (_gate.EnterScope())
         {
-            var outList = new VectorLogEvent[_count];
+            var events = new VectorLogEvent[_count];
             // Before the ring wraps the oldest event sits at index 0; after it, at _next. Example
             // with capacity 3 after 4 writes: _next is 1, so the order is slots 1, 2, 0.
             int start = _count < _ring.Length ? 0 : _next;
             for (int i = 0; i < _count; i++)
             {
-                outList[i] = _ring[(start + i) % _ring.Length];
+                events[i] = _ring[(start + i) % _ring.Length];
             }
 
-            return outList;
+            return events;
         }
     }
 }

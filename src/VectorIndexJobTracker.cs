@@ -131,7 +131,7 @@ internal sealed class VectorIndexJobTracker
     /// </summary>
     public VectorIndexJobSnapshot SnapshotOrIdle(uint collectionId, string collectionName)
     {
-        if (!TrySnapshot(collectionId, out var job) || job is null)
+        if (!TrySnapshot(collectionId, out var snapshot) || snapshot is null)
         {
             return new VectorIndexJobSnapshot(
                 collectionName,
@@ -145,7 +145,7 @@ internal sealed class VectorIndexJobTracker
                 DateTimeOffset.UtcNow);
         }
 
-        return job;
+        return snapshot;
     }
 
     private sealed class Job

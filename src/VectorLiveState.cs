@@ -204,7 +204,7 @@ internal sealed class VectorLiveState
     /// <summary>Applies one WAL op payload to live maps.</summary>
     public Result ApplyWal(VectorWalOp op, byte[] payload)
     {
-        Result inner = op switch
+        return op switch
         {
             VectorWalOp.RegisterCollection => ApplyRegister(payload),
             VectorWalOp.UpsertPoint => ApplyUpsert(payload),
@@ -226,8 +226,6 @@ internal sealed class VectorLiveState
             VectorWalOp.SetCostMode => ApplySetCostMode(payload),
             _ => Result.Error(VectorErrors.WalFrame($"Unknown WAL op {(byte)op}."))
         };
-
-        return inner;
     }
 
     /// <summary>Validates collection registration before WAL commit.</summary>
@@ -528,7 +526,7 @@ internal sealed class VectorLiveState
         Result<HashSet<ulong>?> indexed = TryResolveIndexedFilter(collectionId, filter, schema);
         // An indexed failure is not reported here. It only switches to the full payload scan
         // below, which re-checks every point against the schema.
-        if (indexed.IsSuccess(out HashSet<ulong>? ids, out IError? ex))
+        if (indexed.IsSuccess(out HashSet<ulong>? ids, out _))
             return Result.Success<HashSet<ulong>?>(ids);
 
         var set = new HashSet<ulong>();
@@ -1308,7 +1306,7 @@ internal sealed class VectorLiveState
     /// </summary>
     private Result ApplySparseTerms(uint collectionId, ulong pointId, ImmutableArray<(string Term, float Weight)> terms)
     {
-        if (terms.IsDefaultOrEmpty || terms.Length == 0)
+        if (terms.IsDefaultOrEmpty)
         {
             AdjustSparseBytes(collectionId, -EstimateSparseBytes(GetSparse(collectionId, pointId)));
             _points.RemoveSparse(collectionId, pointId);
@@ -1719,8 +1717,8 @@ internal sealed class VectorLiveState
         foreach (KeyValuePair<(uint CollectionId, string Field), PayloadSecondaryIndex> kv in _indexes)
         {
             (uint cid, string field) = kv.Key;
-            Result<byte[]> ex = kv.Value.TryExport();
-            if (ex.IsSuccess(out byte[]? bytes, out _))
+            Result<byte[]> exported = kv.Value.TryExport();
+            if (exported.IsSuccess(out byte[]? bytes, out _))
                 files.WriteAllBytesAtomic(VectorPaths.PayloadIndex(primaryPath, cid, field), bytes!);
         }
     }
@@ -1748,8 +1746,8 @@ internal sealed class VectorLiveState
             return;
         }
 
-        Result<byte[]> ex = export();
-        if (ex.IsSuccess(out byte[]? bytes, out _))
+        Result<byte[]> exported = export();
+        if (exported.IsSuccess(out byte[]? bytes, out _))
             files.WriteAllBytesAtomic(path, bytes!);
     }
 
@@ -1889,8 +1887,8 @@ internal sealed class VectorLiveState
     {
         if (_cold is not null && _slabs.TryGetValue(collectionId, out VectorEmbeddingSlab? loaded) && loaded.Count > 0)
         {
-            Result<byte[]> ex = loaded.TryExport();
-            if (ex.IsSuccess(out byte[]? bytes, out _))
+            Result<byte[]> exported = loaded.TryExport();
+            if (exported.IsSuccess(out byte[]? bytes, out _))
                 _cold.PutSlab(collectionId, bytes!);
         }
 
@@ -2527,8 +2525,7 @@ internal sealed class VectorLiveState
     public bool IsExpired(ulong pointId, long nowUnixMilliseconds)
     {
         return _points.TryGetOwners(pointId, out List<uint>? owners) && owners is not null && owners.Count == 1
-            ? IsExpired(owners[0], pointId, nowUnixMilliseconds)
-            : false;
+               && IsExpired(owners[0], pointId, nowUnixMilliseconds);
     }
 
     /// <summary>True when point has an expiry in-collection and is now past it.</summary>
@@ -2623,8 +2620,8 @@ internal sealed class VectorLiveState
             ? TryGet(cid, cmd.PointId)
             : TryGet(cmd.PointId);
 
-        if (!got.IsSuccess(out VectorPointRecord? point, out IError? get))
-            return Result.Error(get!);
+        if (!got.IsSuccess(out VectorPointRecord? point, out IError? getErr))
+            return Result.Error(getErr!);
 
         VectorPointKey key = new(point!.CollectionId, cmd.PointId);
         if (cmd.ExpiresAtUnixMilliseconds <= 0)

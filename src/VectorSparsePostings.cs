@@ -9,13 +9,13 @@ namespace BelvoNia;
 internal sealed class VectorSparsePostings
 {
     private readonly Dictionary<uint, Dictionary<string, HashSet<ulong>>> _terms = new();
-    private readonly Dictionary<uint, int> _documents = new();
+    private readonly Dictionary<uint, int> _documentCounts = new();
     private readonly Dictionary<uint, double> _lengthSums = new();
 
     public void Clear()
     {
         _terms.Clear();
-        _documents.Clear();
+        _documentCounts.Clear();
         _lengthSums.Clear();
     }
 
@@ -39,7 +39,7 @@ internal sealed class VectorSparsePostings
             ids.Add(pointId);
         }
 
-        _documents[collectionId] = _documents.GetValueOrDefault(collectionId) + 1;
+        _documentCounts[collectionId] = _documentCounts.GetValueOrDefault(collectionId) + 1;
         // Each document adds at least 1 to the length sum, e.g. a weight sum of 0.3 adds 1, so the
         // average length never falls below 1.
         _lengthSums[collectionId] = _lengthSums.GetValueOrDefault(collectionId) + MathF.Max(1f, next.WeightSum);
@@ -59,17 +59,17 @@ internal sealed class VectorSparsePostings
                 map.Remove(term.Term);
         }
 
-        var count = _documents.GetValueOrDefault(collectionId);
+        var count = _documentCounts.GetValueOrDefault(collectionId);
         if (count > 0)
         {
-            _documents[collectionId] = count - 1;
+            _documentCounts[collectionId] = count - 1;
             // Removal subtracts the same clamped amount that was added, so the sum stays
             // consistent when the same previous vector is passed.
             _lengthSums[collectionId] = Math.Max(0d, _lengthSums.GetValueOrDefault(collectionId) - Math.Max(1f, previous.WeightSum));
         }
     }
 
-    public int DocumentCount(uint collectionId) => _documents.GetValueOrDefault(collectionId);
+    public int DocumentCount(uint collectionId) => _documentCounts.GetValueOrDefault(collectionId);
 
     public double AverageLength(uint collectionId)
     {
@@ -106,8 +106,8 @@ internal sealed class VectorSparsePostings
         {
             // Ids whose sparse record is gone or empty are dropped, since the point store, not the
             // postings, is treated as authoritative.
-            if (sparse.TryGetValue(new VectorPointKey(collectionId, id), out var document) && !document.IsEmpty)
-                documents.Add(new SparseDocument(id, document));
+            if (sparse.TryGetValue(new VectorPointKey(collectionId, id), out var vector) && !vector.IsEmpty)
+                documents.Add(new SparseDocument(id, vector));
         }
         return documents;
     }

@@ -195,11 +195,11 @@ public sealed class AnnDiskAnnIndex
         var target = query.ToArray();
         Prepare(target);
         var reader = new VectorReader(this, source);
-        var list = Math.Max(_parameters.BeamWidth, k);
+        var listSize = Math.Max(_parameters.BeamWidth, k);
         while (true)
         {
             var reached = new List<(float Distance, int Slot)>();
-            Search(target, queryKey: true, list, reader, reached);
+            Search(target, queryKey: true, listSize, reader, reached);
             var top = new AnnTopK(k);
             foreach (var (_, slot) in reached)
             {
@@ -209,12 +209,12 @@ public sealed class AnnDiskAnnIndex
                 }
             }
 
-            if (top.Count >= k || allowIds is null || list >= Count)
+            if (top.Count >= k || allowIds is null || listSize >= Count)
             {
                 return Result.Success(top.ToBestFirst());
             }
 
-            list = (int)Math.Min(Count, list * 4L);
+            listSize = (int)Math.Min(Count, listSize * 4L);
         }
     }
 
@@ -559,9 +559,9 @@ public sealed class AnnDiskAnnIndex
                     continue;
                 }
 
-                var entry = (Key(target, vector, queryKey), neighbour);
+                var entry = (Distance: Key(target, vector, queryKey), Slot: neighbour);
                 reached?.Add(entry);
-                if (beam.Count < listSize || entry.Item1 < beam[^1].Distance)
+                if (beam.Count < listSize || entry.Distance < beam[^1].Distance)
                 {
                     var at = beam.BinarySearch(entry);
                     at = at < 0 ? ~at : at;
