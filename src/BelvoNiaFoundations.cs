@@ -14,10 +14,10 @@ public static class BelvoNiaFoundations
     public static AnnMetric DefaultDenseMetric => AnnMetric.L2;
 
     /// <summary>ASCII magic written at the start of the primary file when vector slabs exist.</summary>
-    public static string PrimaryMagicAscii => "MISHVECT1";
+    public static string PrimaryMagicAscii => VectorFormatConstants.PrimaryMagicAscii;
 
     /// <summary>Fixed primary header size before magic-driven extensions.</summary>
-    public static int HeaderByteLength => 512;
+    public static int HeaderByteLength => VectorFormatConstants.HeaderByteLength;
 
     /// <summary>Constants type used by integration tests and tooling to avoid duplicating magic strings.</summary>
     public static Type FormatConstantsType => typeof(VectorFormatConstants);

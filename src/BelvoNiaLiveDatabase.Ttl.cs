@@ -67,7 +67,7 @@ public sealed partial class BelvoNiaLiveDatabase
             keys[i] = (expired[i].CollectionId, expired[i].PointId);
         }
 
-        var payload = VectorWalCodec.EncodeDeletePoints((IReadOnlyList<(uint CollectionId, ulong PointId)>)keys);
+        var payload = VectorWalCodec.EncodeDeletePoints(keys);
         var deleted = AppendThenApply(VectorWalOp.DeletePoints, payload);
         if (deleted.IsError(out IError? deleteError))
         {

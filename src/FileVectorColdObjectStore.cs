@@ -55,7 +55,7 @@ internal sealed class FileVectorColdObjectStore
         string key = SlabKey(collectionId);
         // Missing slab is reported as not found rather than an IO error, so callers can tell an
         // evicted or never-written blob from a read failure.
-        if (_files.FileExists(key) == false)
+        if (!_files.FileExists(key))
         {
             return Result.Error<byte[]>(VectorErrors.NotFound(
                 "Cold object '" + key + "' is missing. Hint: evict after a checkpoint or keep Warm."));
@@ -65,8 +65,7 @@ internal sealed class FileVectorColdObjectStore
         // case surfaces here as a WAL IO error.
         try
         {
-            byte[] bytes = _files.ReadAllBytes(key);
-            return Result.Success(bytes);
+            return Result.Success(_files.ReadAllBytes(key));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -35,12 +35,12 @@ internal sealed class PayloadSecondaryIndex
     public Result TryImport(ReadOnlySpan<byte> blob)
     {
         // At least 16 bytes are required: 8 for the magic plus the two 4-byte section counts.
-        if (blob.Length < 16 || !blob[..8].SequenceEqual(Magic))
+        if (blob.Length < 16 || !blob[..Magic.Length].SequenceEqual(Magic))
             return Result.Error(VectorErrors.Argument("Payload index magic mismatch."));
         // Import replaces the current contents. On failure the index is cleared, so it is never
         // left half-loaded.
         Clear();
-        var offset = 8;
+        var offset = Magic.Length;
         if (!TryReadEq(blob, ref offset) || !TryReadOrdered(blob, ref offset))
         {
             Clear();

@@ -72,12 +72,12 @@ internal sealed class VectorEmbeddingSlab : IDisposable
     {
         // 20 bytes is the fixed header (magic plus three int32 fields). Anything shorter cannot be
         // parsed.
-        if (blob.Length < 20 || !blob[..8].SequenceEqual(Magic))
+        if (blob.Length < 20 || !blob[..Magic.Length].SequenceEqual(Magic))
         {
             return Result.Error(VectorErrors.Argument("Slab magic mismatch. Hint: rebuild from primary points."));
         }
 
-        var offset = 8;
+        var offset = Magic.Length;
         var dims = BinaryPrimitives.ReadInt32LittleEndian(blob.Slice(offset, 4));
         offset += 4;
         var nextSlot = BinaryPrimitives.ReadInt32LittleEndian(blob.Slice(offset, 4));

@@ -259,7 +259,7 @@ internal sealed unsafe class VectorMappedEmbeddingSlab : IDisposable
         nextSlot = BinaryPrimitives.ReadInt32LittleEndian(bytes[12..]);
         live = BinaryPrimitives.ReadInt32LittleEndian(bytes[16..]);
         slots = [];
-        if (!bytes[..8].SequenceEqual(Magic) || dimensions < 1 || nextSlot < 0 || live < 0 ||
+        if (!bytes[..Magic.Length].SequenceEqual(Magic) || dimensions < 1 || nextSlot < 0 || live < 0 ||
             HeaderBytes + (long)live * SlotEntryBytes + (long)nextSlot * dimensions * sizeof(float) > length ||
             (long)nextSlot * dimensions > int.MaxValue)
         {
