@@ -34,9 +34,9 @@ public sealed partial class BelvoNiaLiveDatabase
 
         // Latency is recorded only under the first collection name, even when several are
         // searched.
-        var sw = System.Diagnostics.Stopwatch.GetTimestamp();
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
         var result = Read(() => SearchCrossCollectionUnlocked(collectionNames, query, k, filter, tenantName));
-        ObserveSearch(sw, collectionNames[0]);
+        ObserveSearch(started, collectionNames[0]);
         return result;
     }
 

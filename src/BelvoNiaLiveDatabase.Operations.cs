@@ -11,14 +11,14 @@ public sealed partial class BelvoNiaLiveDatabase
     /// </summary>
     public Result<VectorHealthSnapshot> TryGetHealth() => Read(() =>
     {
-        var wal = _files.FileExists(_walPath);
+        var walPresent = _files.FileExists(_walPath);
         var status = _draining ? "draining" : _disposed ? "closed" : "ok";
         return Result.Success(new VectorHealthSnapshot(
             open: !_disposed,
             draining: _draining,
             collectionCount: _state.CollectionCount,
             pointCount: _state.PointCount,
-            walPresent: wal,
+            walPresent: walPresent,
             lastBackupUnixMilliseconds: _lastBackupUnixMilliseconds,
             status: status));
     });
